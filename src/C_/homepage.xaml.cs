@@ -17,7 +17,6 @@ using Microsoft.Win32;
 using System.Threading;
 using System.IO;
 using System.Drawing;
-using PacketLib;
 
 namespace SolneNo
 {

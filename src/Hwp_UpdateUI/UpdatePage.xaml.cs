@@ -9,7 +9,6 @@ using Microsoft.Win32;
 using SolneNo.Update.UpdateControl;
 using SolneNo.Update.UpdateControl.Util;
 using SolneNo.Update.UpdateControl.Protocol;
-using SolneNo.Update.UpdateControl.Protocol.FTP;
 using SolneNo.Update.UpdateControl.Filter;
 
 

@@ -597,7 +597,7 @@ namespace SolneNo
                     UpdateLog.WriteLog("OnlySelfUpdate", result);
                     bFlag = true;
                 }
-                if (MsgDialog(UpdateServerResult.OK_SelfUpdate) == NoticeMsgBox.ButtonType.Ok)
+                if (MsgDialog(UpdateServerResult.OK_SelfUpdate) == NoticeMsgBox.ButtonType.OK)
                 {
                     m_updateServer.SelfUpdate(bFlag);
                     Environment.Exit(0);

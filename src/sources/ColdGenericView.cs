@@ -3,15 +3,11 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Controls;
 using System.Windows;
-using SolneNo.Packets;
 using System.Windows.Documents;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Interop;
-using SolneNo.Utils;
-using SolneNo.SmartHCOM;
-using SolneNo.Addin;
 using System.Windows.Markup;
 
 namespace SolneNo

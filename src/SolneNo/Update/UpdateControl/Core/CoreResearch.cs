@@ -4,9 +4,7 @@ using System.Diagnostics;
 using System.Xml;
 using SolneNo.Update.UpdateControl.Filter;
 using SolneNo.Update.UpdateControl.Protocol;
-using SolneNo.Update.UpdateControl.Security;
 using SolneNo.Update.UpdateControl.Util;
-using PacketLib;
 
 namespace SolneNo.Update.UpdateControl.Core
 {
@@ -48,7 +46,7 @@ namespace SolneNo.Update.UpdateControl.Core
 			UpdateServerResult ret;
 			int newestPatchSize = 0;
 			bool noUpdate = false;
-			ret = IsLatestAll(protocol, m_installed, out newestPatchSize, out noUpdate);
+			ret = IsLatestAll(protocol, m_installed, ref newestPatchSize, ref noUpdate);
 
 			switch (ret)
 			{
@@ -64,7 +62,7 @@ namespace SolneNo.Update.UpdateControl.Core
 				////// 우선순위 읽어서 패치 리스트 만들기
 				// System configuration file 다운로드
 				UpdateLog.WriteLog(true, "DEBUG: Process CoreResearch.GetUpdateList() download hupdate.cab");
-				ret = GetDownloadMainConfig(m_protocol, out updateXmlPath);
+				ret = GetDownloadMainConfig(m_protocol, ref updateXmlPath);
 				if (ret != UpdateServerResult.OK)
 				{
 					return ret;
@@ -235,7 +233,7 @@ namespace SolneNo.Update.UpdateControl.Core
 				{
 					// UpdateInfo Uri
 					string uriStr = string.Empty;
-					CommonMethods.GetUpdateInfoUri(updateXmlPath, item.GetProduct(), m_installed, out uriStr);
+					CommonMethods.GetUpdateInfoUri(updateXmlPath, item.GetProduct(), m_installed, ref uriStr);
 
 					Uri uri = null;
 					uriStr = CommonMethods.SelectInfoUriLanguage(uriStr);

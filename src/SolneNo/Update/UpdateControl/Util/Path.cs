@@ -4,7 +4,7 @@ using Microsoft.Win32;
 
 namespace SolneNo.Update.UpdateControl.Util
 {
-    internal class Path
+    internal static class Path
     {
         private static string DOWNLOAD_TEMP_NAME = @"NEO2\TalretecDownload";
 
@@ -19,7 +19,7 @@ namespace SolneNo.Update.UpdateControl.Util
             path += "\\";
         }
 
-        public static string AddBackslash(string path)
+        public static string AddBackslash(this string path)
         {
             if (path.Length != 0 && path[path.Length - 1] == '\\')
             {
@@ -151,7 +151,7 @@ namespace SolneNo.Update.UpdateControl.Util
             }
         }
 
-        public static bool IsIncludedPath(string source, string target)
+        public static bool IsIncludedPath(this string source, string target)
         {
             if (source.Length == 0 || target.Length == 0)
             {

@@ -4,8 +4,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using SolneNo.Update.UpdateControl;
 using SolneNo.Update;
-using SolneNo.Util;
-using SolneNo.Util.Web;
 using System.Windows.Threading;
 
 namespace SolneNo.Update

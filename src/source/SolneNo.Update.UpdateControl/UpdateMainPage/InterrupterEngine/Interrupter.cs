@@ -67,7 +67,7 @@ namespace SolneNo.Update.UpdateControl
 				//
 				if (UpdatePage.IsAlreadyAbortCheck == false)
 				{
-					if (UpdatePage.MsgDialog(UpdateServerResult.UserAbortCheck) == System.Windows.MessageBoxResult.None)
+					if (UpdatePage.MsgDialog(UpdateServerResult.UserAbortCheck) == NoticeMsgBox.ButtonType.OK)
 					{
 						UpdateLog.WriteLog("[Abort]", "Abort");
 						UpdatePage.IsAlreadyAbortCheck = true;

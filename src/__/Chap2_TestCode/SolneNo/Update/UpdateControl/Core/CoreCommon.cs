@@ -4,8 +4,6 @@ using System.IO;
 using Microsoft.Win32;
 
 using SolneNo;
-using SolneNo.Util;
-using SolneNo.Util.Version;
 using SolneNo.Update;
 using SolneNo.Update.UpdateControl;
 using SolneNo.Update.UpdateControl.Util;
@@ -75,7 +73,7 @@ namespace SolneNo.Update.UpdateControl.Core
                 {
                     // 한번만 확인하도록 TRUE로 변경
                     // 버튼을 누르면 종료
-                    if (UpdatePage.MsgDialog(UpdateServerResult.UserAbortCheck) == MsgDialog_Result.OK)
+                    if (UpdatePage.MsgDialog(UpdateServerResult.UserAbortCheck) == NoticeMsgBox.ButtonType.OK)
                     {
                         #region 로그
                         UpdateLog.WriteLog("[Abort]", "Abort");

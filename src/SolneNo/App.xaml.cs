@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace SolneNo
+{
+    public partial class App : Application
+    {
+    }
+}

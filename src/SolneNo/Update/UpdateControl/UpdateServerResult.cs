@@ -1,0 +1,57 @@
+namespace SolneNo.Update.UpdateControl
+{
+    /// <summary>
+    /// 업데이트 엔진의 처리 결과 코드입니다.
+    /// </summary>
+    public enum UpdateServerResult
+    {
+        Not_Set,
+        OK,
+        OK_Delay,
+        OK_Download,
+        OK_Terminate,
+        OK_SelfUpdate,
+        OK_OnlySelfUpdate,
+        Success_No_Update,
+        NO,
+        NO_Complete,
+        TRUE,
+        FALSE,
+        NOT_DEFINE_CODE,
+        UserAbortCheck,
+        Error_UserAbort,
+        Error_Bad_Serial,
+        Error_Bad_Serial_OR_Key,
+        Error_User_Full,
+        Error_Packet,
+        Error_Process_Packet00,
+        Error_Recevie_Packet,
+        Error_Send_Packet,
+        Error_Unknown_Update_Server,
+        Error_Dissconnect_Network,
+        Error_Cannot_Connect_Network,
+        Error_Fail_Protocol_Initialize,
+        Error_Fail_FTP_Host,
+        Error_Fail_FTP_Protocol_Initialize,
+        Error_Invalid_Download_Path,
+        Error_Invalid_Local_Path,
+        Error_Invalid_Xml_Config,
+        Error_Invalid_Digital_Signature,
+        Error_Cannot_Download_File,
+        Error_Cannot_Download_MainFile,
+        Error_Cannot_Create_Update_Engnie,
+        Error_Cannot_Extract_Cabinet,
+        Error_Cannot_Apply_Cabinet,
+        Error_Cannot_Apply_Copy,
+        Error_Cannot_Apply_Delta,
+        Error_Cannot_Apply_Delta_After_Delete,
+        Error_No_Cabinet_File,
+        Error_No_Exist_Extern_Execute_File,
+        Error_TimerOver_Terminate_Extern_Execute_File,
+        Error_No_Exit_Update_Target,
+        Error_No_Exit_Update_Target_NoAbort,
+        Error_Excute_IExplore,
+        Error_Excute_IExplore_NoAbort,
+        Error_Not_Enough_Diskspace
+    }
+}

@@ -1,0 +1,5 @@
+namespace IWshRuntimeLibrary
+{
+    public interface IWshShortcut { string TargetPath { get; } }
+    public class WshShell { public object CreateShortcut(string pathLink) { throw new System.NotImplementedException(); } }
+}
