@@ -28,23 +28,14 @@ namespace CabLib
         public event delAfterCopyFile evAfterCopyFile;
 
         private const uint CAB_SIGNATURE = 0x4643534D;   // "MSCF"
-        private const int MSZIP_WINDOW = 32768;
-
-        private class CabEntry
-        {
-            public string Name;
-            public uint Size;
-            public uint Offset;
-            public int Folder;
-        }
 
         private BinaryReader m_reader;
         private int m_dataReserve;
         private int m_compressType;
         private int m_blocksLeft;
-        private byte[] m_block = new byte[0];
+        private byte[] m_block;
         private int m_blockPos;
-        private byte[] m_history = new byte[0];   // MSZIP: 폴더 안 이전 블록들의 마지막 32KB
+        private byte[] m_history;   // MSZIP: 폴더 안 이전 블록들의 마지막 32KB
 
         public bool IsFileCabinet(string cabFile, out kHeaderInfo header)
         {
@@ -108,43 +99,53 @@ namespace CabLib
                     folderBlocks[i] = r.ReadUInt16();
                     folderType[i] = r.ReadUInt16() & 0x000F;
                     r.ReadBytes(folderReserve);
+                    if (folderType[i] > 1)
+                    {
+                        throw new NotSupportedException("Cabinet compression type " + folderType[i] + " (Quantum/LZX) is not supported. Only stored and MSZIP cabinets can be extracted.");
+                    }
                 }
 
                 r.BaseStream.Position = filesOffset;
-                List<CabEntry> entries = new List<CabEntry>();
+                uint[] fileSize = new uint[fileCount];
+                uint[] fileOffset = new uint[fileCount];
+                int[] fileFolder = new int[fileCount];
+                string[] fileName = new string[fileCount];
                 for (int i = 0; i < fileCount; i++)
                 {
-                    CabEntry entry = new CabEntry();
-                    entry.Size = r.ReadUInt32();
-                    entry.Offset = r.ReadUInt32();
-                    entry.Folder = r.ReadUInt16();
+                    fileSize[i] = r.ReadUInt32();
+                    fileOffset[i] = r.ReadUInt32();     // uoffFolderStart
+                    fileFolder[i] = r.ReadUInt16();
                     r.ReadBytes(4);                     // date, time
                     int attribs = r.ReadUInt16();
-                    entry.Name = ReadName(r, (attribs & 0x0080) != 0);
-                    entries.Add(entry);
+                    fileName[i] = ReadName(r, (attribs & 0x0080) != 0);
                 }
 
                 int curFolder = -1;
                 long folderPos = 0;
-                foreach (CabEntry entry in entries)
+                for (int i = 0; i < fileCount; i++)
                 {
-                    if (entry.Folder >= folderCount)
+                    if (fileFolder[i] >= folderCount)
                     {
-                        throw new NotSupportedException("Files spanning several cabinets are not supported : " + entry.Name);
+                        throw new NotSupportedException("Files spanning several cabinets are not supported : " + fileName[i]);
                     }
-                    if (entry.Folder != curFolder || entry.Offset < folderPos)
+                    if (fileFolder[i] != curFolder || fileOffset[i] < folderPos)
                     {
-                        curFolder = entry.Folder;
-                        OpenFolder(folderStart[curFolder], folderBlocks[curFolder], folderType[curFolder]);
+                        // 폴더의 첫 CFDATA 부터 다시 읽기 시작
+                        curFolder = fileFolder[i];
+                        r.BaseStream.Position = folderStart[curFolder];
+                        m_compressType = folderType[curFolder];
+                        m_blocksLeft = folderBlocks[curFolder];
+                        m_block = m_history = new byte[0];
+                        m_blockPos = 0;
                         folderPos = 0;
                     }
-                    ReadFolder(entry.Offset - folderPos);
-                    byte[] data = ReadFolder(entry.Size);
-                    folderPos = (long)entry.Offset + entry.Size;
+                    ReadFolder(fileOffset[i] - folderPos);
+                    byte[] data = ReadFolder(fileSize[i]);
+                    folderPos = (long)fileOffset[i] + fileSize[i];
 
                     kCabinetFileInfo info = new kCabinetFileInfo();
-                    info.s_RelPath = entry.Name;
-                    info.s_FullPath = Path.Combine(targetDir, entry.Name.Replace('\\', Path.DirectorySeparatorChar));
+                    info.s_RelPath = fileName[i];
+                    info.s_FullPath = Path.Combine(targetDir, fileName[i].Replace('\\', Path.DirectorySeparatorChar));
                     if (evBeforeCopyFile != null && evBeforeCopyFile(info) == false)
                     {
                         continue;
@@ -176,20 +177,6 @@ namespace CabLib
                 bytes.Add(b);
             }
             return (utf8 ? Encoding.UTF8 : Encoding.Default).GetString(bytes.ToArray());
-        }
-
-        private void OpenFolder(uint start, int blocks, int compressType)
-        {
-            if (compressType != 0 && compressType != 1)
-            {
-                throw new NotSupportedException("Cabinet compression type " + compressType + " (Quantum/LZX) is not supported. Only stored and MSZIP cabinets can be extracted.");
-            }
-            m_reader.BaseStream.Position = start;
-            m_compressType = compressType;
-            m_blocksLeft = blocks;
-            m_block = new byte[0];
-            m_blockPos = 0;
-            m_history = new byte[0];
         }
 
         // 폴더의 압축 해제된 데이터에서 다음 count 바이트를 읽음
@@ -286,7 +273,7 @@ namespace CabLib
 
             byte[] block = new byte[size];
             Buffer.BlockCopy(output, hist, block, 0, size);
-            int keep = Math.Min(MSZIP_WINDOW, output.Length);
+            int keep = Math.Min(32768, output.Length);
             m_history = new byte[keep];
             Buffer.BlockCopy(output, output.Length - keep, m_history, 0, keep);
             return block;
