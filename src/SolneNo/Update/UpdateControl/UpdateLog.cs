@@ -20,5 +20,6 @@ namespace SolneNo.Update.UpdateControl
         public static bool IsUpateProductList(string package) { throw new NotImplementedException(); }
         public static bool IsUpateProductList(string package, string product) { throw new NotImplementedException(); }
         public static void _WriteLastUpdateLogToDownload() { throw new NotImplementedException(); }
+        public static LogAction GetAction() { throw new NotImplementedException(); }
     }
 }

@@ -21,7 +21,7 @@ namespace SolneNo.Update.UpdateControl.Core
         /// <summary>
         /// 설치되어 있는 모든 정보를 가져옴
         /// </summary>
-        protected ArrayList GetInstalledInfo()
+        protected internal ArrayList GetInstalledInfo()
         {
             #region 로그
             UpdateLog.WriteLog(true, "DEBUG: Entering CoreCommon.GetInstalledInfo()", UpdateServerResult.OK);
