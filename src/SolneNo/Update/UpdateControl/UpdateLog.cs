@@ -204,7 +204,8 @@ namespace SolneNo.Update.UpdateControl
             {
                 try
                 {
-                    string root = Path.GetDownloadTempPath();
+                    // 실행 기록을 읽은 다운로드 루트에 쓴다 (줄마다 레지스트리를 열지 않는다).
+                    string root = m_loadedFrom != null ? m_loadedFrom : Path.GetDownloadTempPath();
                     Directory.CreateDirectory(root);
                     File.AppendAllText(Path.AddBackslash(root) + LOG_FileName, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss ") + line + Environment.NewLine);
                 }

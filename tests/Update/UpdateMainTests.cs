@@ -1,0 +1,76 @@
+using System;
+using System.IO;
+using SolneNo.Update.UpdateControl;
+using SolneNo.Update.UpdateControl.Core;
+using Xunit;
+
+namespace SolneNo.Tests.Update
+{
+    public class UpdateMainTests : IDisposable
+    {
+        private readonly string m_checkFile = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + Constants.UpdateCheckFilePath;
+
+        public UpdateMainTests()
+        {
+            TestEnv.UseDownloadRoot();
+            Directory.CreateDirectory(Path.GetDirectoryName(m_checkFile));
+        }
+
+        public void Dispose()
+        {
+            File.Delete(m_checkFile);
+            UpdateLog.SetAction(UpdateLog.LogAction.Done);
+        }
+
+        [Fact]
+        public void RunType_ReadFromTheStateTheEngineLeft()
+        {
+            UpdateMain main = new UpdateMain();
+
+            // 업데이트 진행 표시 파일만 남음: 비정상 종료
+            File.WriteAllText(m_checkFile, "");
+            Assert.True(main.IsAbnormalStopped());
+            Assert.False(main.IsAbortUpdate());
+            Assert.False(main.IsDownload_Background());
+            Assert.False(main.IsRollbackStatus());
+
+            // 다운로드까지 하고 적용하지 않은 실행: 백그라운드 다운로드
+            UpdateLog.SetAction(UpdateLog.LogAction.Download);
+            UpdateLog.WriteLogResumePoint(true, "Download directory Main", UpdateServerResult.OK);
+            Assert.True(main.IsDownload_Background());
+            Assert.False(main.IsAbnormalStopped());
+            Assert.False(main.IsAbortUpdate());
+
+            // 사용자가 중지한 실행
+            UpdateLog.WriteLog("[Abort]", "Abort");
+            Assert.True(main.IsAbortUpdate());
+            Assert.False(main.IsDownload_Background());
+            Assert.False(main.IsAbnormalStopped());
+        }
+
+        [Fact]
+        public void DoRollback_RestoresTheRecordAfterARestartAndClearsTheRun()
+        {
+            string root = TestEnv.UseDownloadRoot();
+            string target = Path.Combine(root, "Office", "Hwp.exe");
+            Directory.CreateDirectory(Path.GetDirectoryName(target));
+            File.WriteAllText(target, "old");
+
+            Rollback rollback = new Rollback();
+            rollback.Add(target, Path.Combine(root, "Backup", "Hwp.exe"), false);
+            File.WriteAllText(target, "new");
+            rollback.ClearTmpRec();
+            UpdateLog.SetAction(UpdateLog.LogAction.Apply);
+
+            // 재시작 후 페이지가 하는 순서: 롤백 기록 확인, 전체 롤백 모드, DoRollback
+            UpdateMain main = new UpdateMain();
+            Assert.True(main.IsRollbackStatus());
+            main.SetAlwaysRollbackMode(true);
+            Assert.Equal(UpdateServerResult.OK, main.DoRollback());
+
+            Assert.Equal("old", File.ReadAllText(target));
+            Assert.False(main.IsRollbackStatus());
+            Assert.Equal(UpdateLog.LogAction.Done, UpdateLog.GetAction());
+        }
+    }
+}
