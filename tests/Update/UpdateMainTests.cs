@@ -1,17 +1,24 @@
 using System;
+using System.Collections;
 using System.IO;
+using System.Linq;
+using SolneNo.Tests.Protocol;
 using SolneNo.Update.UpdateControl;
 using SolneNo.Update.UpdateControl.Core;
+using SolneNo.Update.UpdateControl.Protocol;
 using Xunit;
 
 namespace SolneNo.Tests.Update
 {
+    [Collection(StandInFixture.Collection)]
     public class UpdateMainTests : IDisposable
     {
         private readonly string m_checkFile = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + Constants.UpdateCheckFilePath;
+        private readonly StandInFixture m_server;
 
-        public UpdateMainTests()
+        public UpdateMainTests(StandInFixture server)
         {
+            m_server = server;
             TestEnv.UseDownloadRoot();
             Directory.CreateDirectory(Path.GetDirectoryName(m_checkFile));
         }
@@ -71,6 +78,29 @@ namespace SolneNo.Tests.Update
             Assert.Equal("old", File.ReadAllText(target));
             Assert.False(main.IsRollbackStatus());
             Assert.Equal(UpdateLog.LogAction.Done, UpdateLog.GetAction());
+        }
+
+        [Fact]
+        public void UpdateListInfo_ReadsTheDownloadedPackageConfiguration()
+        {
+            // 이전 검사가 받아 둔 대로: <다운로드 루트>\HOffice100\HOffice100.cab (패키지 키로 암호화) 와 Delta1 의 HWord 설정
+            string packageRoot = SolneNo.Update.UpdateControl.Util.Path.GetDownloadTempPath() + "\\HOffice100";
+            string updateFile = packageRoot + "\\HOffice100.cab";
+            ProtocolTCP protocol = new ProtocolTCP();
+            protocol.SetCDN(m_server.Url("cdn/HOffice100"));
+            Assert.Equal(UpdateServerResult.OK, protocol.DownloadFile("HOffice100.cab", updateFile));
+            protocol.SetSubDirectory("Delta1");
+            Assert.Equal(UpdateServerResult.OK, protocol.DownloadFile("HWord.cab", packageRoot + "\\2026.1\\Delta1\\HWord.cab"));
+
+            UpdateMain main = new UpdateMain();
+            string name = null, createCabPath = null, curVersion = null;
+            main.UpdateListInfo(updateFile, StandInFixture.OfficeKey, ref name, ref createCabPath, ref curVersion);
+            Assert.Equal("HOffice100", name);
+            Assert.Equal("2026.1;1", curVersion);
+
+            ArrayList features = new ArrayList();
+            main.UpdateListInfo(updateFile, StandInFixture.OfficeKey, createCabPath, ref features);
+            Assert.Equal(new[] { "HWord;10.0.1.1;HWord 보안 업데이트" }, features.Cast<string>());
         }
     }
 }

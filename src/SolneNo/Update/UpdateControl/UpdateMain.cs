@@ -10,6 +10,7 @@ using SolneNo.Update.UpdateControl.Filter;
 using SolneNo.Update.UpdateControl.Protocol;
 using SolneNo.Update.UpdateControl.Protocol.TCP;
 using SolneNo.Update.UpdateControl.Util;
+using Path = SolneNo.Update.UpdateControl.Util.Path;
 
 namespace SolneNo.Update.UpdateControl
 {
@@ -150,7 +151,8 @@ namespace SolneNo.Update.UpdateControl
                 productName = installed.GetName();
             }
 
-            createCabPath = project == string.Empty ? string.Empty : System.IO.Path.GetDirectoryName(updateFile).AddBackslash() + project;
+            // CoreCommon.CreateFilter 와 CoreRunUpdate 가 만드는 경로: <다운로드 루트>\<패키지>\<프로젝트>
+            createCabPath = project == string.Empty ? string.Empty : Path.GetDownloadTempPath().AddBackslash() + package + "\\" + project;
         }
 
         /// <summary>
@@ -160,17 +162,19 @@ namespace SolneNo.Update.UpdateControl
         {
             XmlManager.addXml(updateFile, productVersion);
             XmlNode products = XmlManager.getNode("Main/Product", updateFile);
-            if (products == null || !Directory.Exists(createCabPath))
+            int delta;
+            if (products == null || !int.TryParse(XmlManager.getAttribute("Main/VersionInfo", "Delta", updateFile), out delta))
             {
                 return;
             }
 
-            string[] phases = Directory.GetDirectories(createCabPath);
+            // 단계(Main, Delta1 ...) 중 하나에 제품 설정(<단계>\<제품>.cab)을 받아 둔 제품
             foreach (XmlNode product in products.ChildNodes)
             {
-                foreach (string phase in phases)
+                for (int index = 0; index <= delta; index++)
                 {
-                    if (File.Exists(phase.AddBackslash() + product.Name + ".cab"))
+                    string phase = index == 0 ? _IniPackage.Section.Main.ToString() : _IniPackage.Key.Delta.ToString() + index;
+                    if (File.Exists(createCabPath.AddBackslash() + phase + "\\" + product.Name + ".cab"))
                     {
                         featureList.Add(product.Name + ";" + XmlManager.getAttribute(product, "NewVersion") + ";" + XmlManager.getAttribute(product, "UpdateInfo"));
                         break;
