@@ -4,9 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Security.Principal;
 using System.Xml;
-using Microsoft.Win32;
 using SolneNo.Update.UpdateControl.Core;
-using SolneNo.Update.UpdateControl.Filter;
 using SolneNo.Update.UpdateControl.Protocol;
 using SolneNo.Update.UpdateControl.Protocol.TCP;
 using SolneNo.Update.UpdateControl.Util;
@@ -84,7 +82,7 @@ namespace SolneNo.Update.UpdateControl
 
         public bool IsAbortUpdate()
         {
-            return UpdateLog.GetAction() != UpdateLog.LogAction.Done && UpdateLog.IsAbort();
+            return UpdateLog.IsAbort();
         }
 
         /// <summary>
@@ -189,6 +187,11 @@ namespace SolneNo.Update.UpdateControl
         public UpdateServerResult IsResumeDoUpdate()
         {
             UpdateServerResult result = Research();
+            if (result == UpdateServerResult.Success_No_Update)
+            {
+                // 이어서 할 업데이트가 없다: 남은 실행 기록을 지운다.
+                UpdateLog.SetAction(UpdateLog.LogAction.Done);
+            }
             if (result != UpdateServerResult.OK && result != UpdateServerResult.OK_Delay)
             {
                 return result;
