@@ -27,6 +27,12 @@ namespace SolneNo
             };
             listView.SelectionChanged = (sender, e) =>
             {
+                // 날짜 머리글을 오른쪽 클릭하면 선택한 문서가 없다.
+                if (listView.SelectedItem == null)
+                {
+                    infoPanel.Visibility = Visibility.Hidden;
+                    return;
+                }
                 infoPanel.DocItem = listView.SelectedItem;
                 infoPanel.UpdateInfo();
                 infoPanel.Visibility = Visibility.Visible;

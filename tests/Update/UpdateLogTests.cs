@@ -1,5 +1,6 @@
 using System.IO;
 using SolneNo.Update.UpdateControl;
+using SolneNo.Update.UpdateControl.Core;
 using Xunit;
 using EnginePath = SolneNo.Update.UpdateControl.Util.Path;
 
@@ -93,6 +94,18 @@ namespace SolneNo.Tests.Update
             Assert.False(UpdateLog.IsAbort());
             Assert.False(UpdateLog.IsUpateProductList("Office"));
             Assert.Equal(UpdateLog.LogAction.Done, UpdateLog.GetAction());
+        }
+
+        [Fact]
+        public void AbortDuringTheCheck_LeavesTheNextUpdateANewRun()
+        {
+            // 실행(SetAction) 전, 검사 중에 사용자가 중지를 확인함 (CoreCommon.IsAbortedRun)
+            TestEnv.UseDownloadRoot();
+            UpdateLog.WriteLog("[Abort]", "Abort");
+
+            Restart();
+            Assert.False(UpdateLog.IsAbort());
+            Assert.False(new CoreRunUpdate(new Rollback()).IsPreliminaryResearch());
         }
 
         [Fact]

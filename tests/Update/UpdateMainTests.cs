@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using SolneNo.Tests.Protocol;
 using SolneNo.Update.UpdateControl;
 using SolneNo.Update.UpdateControl.Core;
@@ -78,6 +79,20 @@ namespace SolneNo.Tests.Update
             Assert.Equal("old", File.ReadAllText(target));
             Assert.False(main.IsRollbackStatus());
             Assert.Equal(UpdateLog.LogAction.Done, UpdateLog.GetAction());
+        }
+
+        [Fact]
+        public void Clear_LeavesTheProtocolAsANewCheckExpects()
+        {
+            UpdateMain main = new UpdateMain();
+            main.Protocol_Init();
+            ProtocolBase protocol = (ProtocolBase)typeof(UpdateMain).GetField("m_protocol", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(main);
+            protocol.SetSubDirectory("Delta1");     // 검사를 멈춘 DeltaFilter.Prepare / DeltaPhase 가 남긴 단계 폴더
+
+            // 취소나 롤백 뒤 다시 검사: 메인 CDN 의 hupdate.cab (GetDownloadMainConfig)
+            main.Clear();
+            protocol.SetCDN(m_server.Url("cdn/Main"));
+            Assert.Equal(UpdateServerResult.OK, protocol.DownloadFile("hupdate.cab", Path.Combine(TestEnv.UseDownloadRoot(), "hupdate.cab")));
         }
 
         [Fact]

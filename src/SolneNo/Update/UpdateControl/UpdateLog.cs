@@ -43,8 +43,12 @@ namespace SolneNo.Update.UpdateControl
                 lock (m_lock)
                 {
                     Load();
-                    m_abort = true;
-                    Append("Abort");
+                    // 진행 중인 실행(SetAction)이 있을 때만 기록한다: 검사 중의 중지는 실행이 아니다.
+                    if (m_action != LogAction.Done)
+                    {
+                        m_abort = true;
+                        Append("Abort");
+                    }
                 }
             }
         }

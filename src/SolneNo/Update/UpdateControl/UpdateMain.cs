@@ -305,6 +305,11 @@ namespace SolneNo.Update.UpdateControl
             m_oldProductList.Clear();
             m_updateXmlPath = string.Empty;
             m_research = null;
+            if (m_protocol != null)
+            {
+                // 다음 검사는 메인 CDN 에서 hupdate.cab 을 받는다 (단계 폴더 없이).
+                m_protocol.SetSubDirectory(string.Empty);
+            }
             EventManager.SetMaxProgress(0);
             Interrupter.SetContinue();
             Interrupter.Continue();
