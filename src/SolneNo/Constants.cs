@@ -1,3 +1,4 @@
+using System.Configuration;
 using System.IO;
 
 namespace SolneNo
@@ -19,6 +20,9 @@ namespace SolneNo
 
         // 앱 설치 파일을 받는 폴더 (끝에 구분자)
         internal static readonly string AppDownloadDir = Path.Combine(Path.GetTempPath(), "SolneNo", "Apps") + Path.DirectorySeparatorChar;
+
+        // 앱 설치 파일을 내주는 서버 ("http://" 없이): SolneNo.exe.config 의 AppDownloadHost
+        internal static readonly string AppDownloadHost = ConfigurationManager.AppSettings["AppDownloadHost"];
 
         internal static readonly string Netffice24Url = "https://www.netffice24.vendor.example/";
 
@@ -51,7 +55,7 @@ namespace SolneNo
         // "http://" 없이, null이면 다운로드 없음
         internal static readonly string[] EssentialAppsDownloadURL =
         {
-            null, null, null, null, "download.vendor.example/apps/Hpdf_Setup.exe", null
+            null, null, null, null, AppDownloadHost + "/apps/Hpdf_Setup.exe", null
         };
         // 아이콘이 있으면 아이콘, 없으면 PNG를 쓴다
         internal static readonly System.Drawing.Icon[] EssentialAppsImage =
@@ -105,13 +109,13 @@ namespace SolneNo
         {
             null,
             null,
-            "download.vendor.example/apps/TalretecFinder_Setup.exe",
-            "download.vendor.example/apps/TalretecPrivacy_Setup.exe",
-            "download.vendor.example/apps/SmartInput_Setup.exe",
-            "download.vendor.example/apps/CloudClipboard_Setup.exe",
-            "download.vendor.example/apps/TalretecTT_Setup.exe",
-            "download.vendor.example/apps/Talkafe_Setup.exe",
-            "download.vendor.example/apps/Wepubl_Setup.exe"
+            AppDownloadHost + "/apps/TalretecFinder_Setup.exe",
+            AppDownloadHost + "/apps/TalretecPrivacy_Setup.exe",
+            AppDownloadHost + "/apps/SmartInput_Setup.exe",
+            AppDownloadHost + "/apps/CloudClipboard_Setup.exe",
+            AppDownloadHost + "/apps/TalretecTT_Setup.exe",
+            AppDownloadHost + "/apps/Talkafe_Setup.exe",
+            AppDownloadHost + "/apps/Wepubl_Setup.exe"
         };
         internal static readonly System.Drawing.Icon[] ToolsAppsImage =
         {

@@ -306,6 +306,11 @@ namespace UpdateServer
         private Stream OpenContent(string target)
         {
             string relative = Uri.UnescapeDataString(target.Split('?')[0]).Replace('\\', '/').TrimStart('/');
+            if (relative.StartsWith("apps/") && relative.EndsWith("_Setup.exe"))
+            {
+                // 홈 페이지가 받는 앱 설치 파일: 어느 앱이든 설치 프로그램 대역(stubs/AppSetup, 이 서버 옆에 빌드됨)
+                return File.OpenRead(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(typeof(StandInServer).Assembly.Location), "AppSetup.exe"));
+            }
             string full = System.IO.Path.GetFullPath(System.IO.Path.Combine(m_dataDir, relative));
             if (!full.StartsWith(m_dataDir + System.IO.Path.DirectorySeparatorChar)
                 || string.Equals(full, System.IO.Path.Combine(m_dataDir, DESCRIPTION_FILE), StringComparison.OrdinalIgnoreCase) || !File.Exists(full))
