@@ -33,10 +33,10 @@ namespace SolneNo.Tests.Protocol
             }
         }
 
-        private static void Install(string package)
+        private static void Install(string package, string project = "2026.1")
         {
             Registry.LocalMachine.DeleteSubKeyTree(TestEnv.UpdateKey + @"\" + package, false);
-            SetRegistry(package, "Product", package, "Project", "2026.1", "Delta", 0, "UpdateVersion", "10.0");
+            SetRegistry(package, "Product", package, "Project", project, "Delta", 0, "UpdateVersion", "10.0");
         }
 
         // 설치된 패키지: 서버에 CDN 과 키를 물은 뒤 그 CDN 의 <Package>.cab 으로 필터를 만든다.
@@ -81,7 +81,9 @@ namespace SolneNo.Tests.Protocol
         public void Prepare_SelfUpdateProductTakesOver()
         {
             string xmlPath;
-            Install("TalretecUtils_NEO2");
+            // UpdateServer.reg 처럼 서버(2026.1)보다 오래된 프로젝트가 설치됨
+            Install("TalretecUtils_NEO2", "2025.2");
+            SetRegistry(@"TalretecUtils_NEO2\TalretecUpdate", "Project", "2025.2", "Delta", 0);
             ConfigFilterDelta filter = CreateFilter("TalretecUtils_NEO2", out xmlPath);
 
             Assert.Equal(UpdateServerResult.OK, filter.Prepare(m_protocol));
