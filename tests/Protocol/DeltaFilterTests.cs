@@ -77,6 +77,20 @@ namespace SolneNo.Tests.Protocol
             Assert.Equal(UpdateServerResult.Error_Invalid_Xml_Config, new ConfigFilterDelta(m_root, xmlPath, "HOffice200", false).Prepare(m_protocol));
         }
 
+        // End 가 프로젝트 이름이면 그 제품은 delta 없이 Main 까지다.
+        [Fact]
+        public void ProductItem_EndAtProjectHasNoDelta()
+        {
+            string xmlPath = Path.Combine(m_root, "HOffice300.cab");
+            File.WriteAllText(xmlPath, "<Main><VersionInfo Package=\"HOffice300\" Project=\"2026\" Delta=\"0\" />"
+                + "<Product><HWord Project=\"2026\" Begin=\"2026\" End=\"2026\" /></Product></Main>");
+            SolneNo.Update.UpdateControl.Util.XmlManager.addXml(xmlPath, "");
+
+            DeltaProductItem item = new DeltaProductItem("HWord", 0, xmlPath);
+            Assert.Equal(0, item.GetBeginDeltaOrgIndex());
+            Assert.Equal(0, item.GetEndDeltaOrgIndex());
+        }
+
         [Fact]
         public void Prepare_SelfUpdateProductTakesOver()
         {

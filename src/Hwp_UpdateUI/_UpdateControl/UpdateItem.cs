@@ -82,7 +82,10 @@ namespace SolneNo.Update.UpdateControl
 
             //실제 다운로드는 서버에서 pakage이름을 받아온다. 
             if (m_product != regProductPath)
+            {
+                packageKey.Close();
                 return false;
+            }
 
             oRegValue = packageKey.GetValue(REG_KEY_PROJECT);
             if (oRegValue != null)
@@ -99,7 +102,10 @@ namespace SolneNo.Update.UpdateControl
             RegistryKey naKey = Registry.LocalMachine.OpenSubKey("Software\\Talretec\\Shared\\ExecuteOption100");
           
             if (naKey != null)
+            {
                 naValue = naKey.GetValue("NorthAmerica");
+                naKey.Close();
+            }
             if (naValue != null)
                 productNameEx = "ProductName_Enu";
             else
@@ -111,9 +117,15 @@ namespace SolneNo.Update.UpdateControl
                 System.Globalization.CultureInfo currentSetting = System.Globalization.CultureInfo.InstalledUICulture;
 
                 if (structure_CU != null)
+                {
                     LCID_CU = structure_CU.GetValue("LCID");
+                    structure_CU.Close();
+                }
                 if (structure_LM != null)
+                {
                     LCID_LM = structure_LM.GetValue("LCID");
+                    structure_LM.Close();
+                }
 
                 int LCID_INT = 0;
                 if ((LCID_CU == null) && (LCID_LM == null))

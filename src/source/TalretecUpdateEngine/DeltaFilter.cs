@@ -117,7 +117,8 @@ namespace SolneNo.Update.UpdateControl.Filter.Delta
 			m_beginDeltaIndex = 0;
 			//
 			temp = XmlManager.getAttribute( "Main/Product/" + m_productName, "End",	path );
-			m_endDeltaIndex = int.Parse( temp.Substring( beginStr.Length ) ) + 1;
+			if( temp != projectStr )
+				m_endDeltaIndex = int.Parse( temp.Substring( beginStr.Length ) ) + 1;
 			//
 			temp = XmlManager.getAttribute( "Main/Product/" + m_productName, "Begin",	path );
 			if( temp == projectStr )
@@ -150,6 +151,7 @@ namespace SolneNo.Update.UpdateControl.Filter.Delta
 							}
 						}
 					}
+					registryKey.Close();
 				}
 			}
 			temp = XmlManager.getAttribute( "Main/Product/" + m_productName, "End",	path );
@@ -181,9 +183,9 @@ namespace SolneNo.Update.UpdateControl.Filter.Delta
 				if( objValue != null )
 				{
 					if( SetFileVersionInfo( path, objValue.ToString() ) == true )	m_installed = true;
-					else															{ m_installed = false;	 return;}
+					else															{ m_installed = false;	registryKey.Close();	return;}
 				}
-				else { m_installed = false;	return;	}
+				else { m_installed = false;	registryKey.Close();	return;	}
 				//
 				objValue = registryKey.GetValue( _RegistryProduct.Key.Path.ToString() );
 				if( objValue != null )
@@ -252,6 +254,7 @@ namespace SolneNo.Update.UpdateControl.Filter.Delta
 				Microsoft.Win32.RegistryKey registryKeyAmerica = Registry.LocalMachine.OpenSubKey(@"Software\Talretec\Shared\ExecuteOption100");
 				if( registryKeyAmerica != null ) {
 					objValue = registryKeyAmerica.GetValue("NorthAmerica");
+					registryKeyAmerica.Close();
 				}
 				//
 				if( objValue != null ) {
@@ -266,10 +269,12 @@ namespace SolneNo.Update.UpdateControl.Filter.Delta
 					//
 					if( registryKeyLocales != null ) {
 						objValue1 = registryKeyLocales.GetValue("LCID");
+						registryKeyLocales.Close();
 					}
 					//
 					if( registryKeyLocalesLocalMachine != null ) {
 						objValue2 = registryKeyLocalesLocalMachine.GetValue("LCID");
+						registryKeyLocalesLocalMachine.Close();
 					}
 					//
 					int intLCIDValue = 0;
@@ -534,6 +539,7 @@ namespace SolneNo.Update.UpdateControl.Filter.Delta
 				if( objValue != null && objValue.ToString() == projectStr ) {
 					applyOrgMainBegin = m_applyPossibleBeginDelta;
 				}
+				registryKeyPackage.Close();
 			}
 			//
 			XmlNode node = XmlManager.getNode( "Main/Product", path );

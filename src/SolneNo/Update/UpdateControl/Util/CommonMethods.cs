@@ -19,7 +19,10 @@ namespace SolneNo.Update.UpdateControl.Util
             RegistryKey regKey_na = Registry.LocalMachine.OpenSubKey("Software\\Talretec\\Shared\\ExecuteOption100");
             Object value_na = null;
             if (regKey_na != null)
+            {
                 value_na = regKey_na.GetValue("NorthAmerica");
+                regKey_na.Close();
+            }
             if (value_na != null)
             {
                 regVal_ProductName = "ProductName_Enu";
@@ -36,9 +39,15 @@ namespace SolneNo.Update.UpdateControl.Util
 
             CultureInfo cul = CultureInfo.InstalledUICulture;
             if (regKey_HKCU != null)
+            {
                 value_HKCU = regKey_HKCU.GetValue("LCID");
+                regKey_HKCU.Close();
+            }
             if (regKey_HKLM != null)
+            {
                 value_HKLM = regKey_HKLM.GetValue("LCID");
+                regKey_HKLM.Close();
+            }
 
             int retLCID = 0;
             if (value_HKCU == null && value_HKLM == null)
@@ -75,7 +84,10 @@ namespace SolneNo.Update.UpdateControl.Util
             RegistryKey regKey_na = Registry.LocalMachine.OpenSubKey("Software\\Talretec\\Shared\\ExecuteOption100");
             Object value_na = null;
             if (regKey_na != null)
+            {
                 value_na = regKey_na.GetValue("NorthAmerica");
+                regKey_na.Close();
+            }
             if (value_na != null)
             {
                 if (!infoUriPath.Contains("update_en"))
@@ -94,9 +106,15 @@ namespace SolneNo.Update.UpdateControl.Util
 
             CultureInfo cul = CultureInfo.InstalledUICulture;
             if (regKey_HKCU != null)
+            {
                 value_HKCU = regKey_HKCU.GetValue("LCID");
+                regKey_HKCU.Close();
+            }
             if (regKey_HKLM != null)
+            {
                 value_HKLM = regKey_HKLM.GetValue("LCID");
+                regKey_HKLM.Close();
+            }
 
             int retLCID = 0;
             if (value_HKCU == null && value_HKLM == null)
@@ -133,7 +151,10 @@ namespace SolneNo.Update.UpdateControl.Util
             RegistryKey regKey_na = Registry.LocalMachine.OpenSubKey("Software\\Talretec\\Shared\\ExecuteOption100");
             Object value_na = null;
             if (regKey_na != null)
+            {
                 value_na = regKey_na.GetValue("NorthAmerica");
+                regKey_na.Close();
+            }
             if (value_na != null)
             {
                 if (!frontNotice.Contains("index_en"))
@@ -152,9 +173,15 @@ namespace SolneNo.Update.UpdateControl.Util
 
             CultureInfo cul = CultureInfo.InstalledUICulture;
             if (regKey_HKCU != null)
+            {
                 value_HKCU = regKey_HKCU.GetValue("LCID");
+                regKey_HKCU.Close();
+            }
             if (regKey_HKLM != null)
+            {
                 value_HKLM = regKey_HKLM.GetValue("LCID");
+                regKey_HKLM.Close();
+            }
 
             int retLCID = 0;
             if (value_HKCU == null && value_HKLM == null)
@@ -224,6 +251,7 @@ namespace SolneNo.Update.UpdateControl.Util
                 if (rkey != null)
                 {
                     rkey.SetValue("UpdateInfoUrl", infoUriPath, RegistryValueKind.String);
+                    rkey.Close();
                 }
             }
             else
@@ -234,6 +262,7 @@ namespace SolneNo.Update.UpdateControl.Util
                 if (RegistryConfig.OpenUpdateHKLM(ref rkey, product))
                 {
                     value = rkey.GetValue("UpdateInfoUrl");
+                    rkey.Close();
                 }
 
                 UpdateLog.WriteLog(true, string.Format("DEBUG: in CommonMethods.GetUpdateInfoUri(). 4.1", new Object[0]), UpdateServerResult.OK);

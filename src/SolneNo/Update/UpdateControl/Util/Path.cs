@@ -53,7 +53,7 @@ namespace SolneNo.Update.UpdateControl.Util
         public static String GetTempPath()
         {
             String TempPath = String.Empty;
-            TempPath = Environment.GetEnvironmentVariable("HomeDrive");
+            TempPath = Environment.GetEnvironmentVariable("HomeDrive") ?? String.Empty;
             AddBackslash(ref TempPath);
             TempPath = TempPath + "Temp";
             return TempPath;
@@ -164,7 +164,8 @@ namespace SolneNo.Update.UpdateControl.Util
             }
 
             string prefix = target.Remove(source.Length);
-            if (prefix == source)
+            if (string.Equals(prefix, source, StringComparison.OrdinalIgnoreCase) &&
+                (source[source.Length - 1] == '\\' || target[source.Length] == '\\'))
             {
                 return true;
             }

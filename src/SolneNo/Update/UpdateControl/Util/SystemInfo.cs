@@ -72,6 +72,7 @@ namespace SolneNo.Update.UpdateControl.Util
             {
                 SystemInfo.PID = registryKey.GetValue("ProductID").ToString();
                 SystemInfo.PID = SystemInfo.PID.Replace("-", "");
+                registryKey.Close();
             }
         }
 
@@ -95,6 +96,7 @@ namespace SolneNo.Update.UpdateControl.Util
             ManagementObject logicalDisk = new ManagementObject("win32_logicaldisk.deviceid=\"C:\"");
             logicalDisk.Get();
             string serial = logicalDisk["VolumeSerialNumber"].ToString();
+            logicalDisk.Dispose();
             int value = Convert.ToInt32(serial, 16);
             SystemInfo.SetInfo(SystemInfo.LOWORD(value).ToString(), SystemInfo.HardwareMode.DISK);
         }
@@ -148,6 +150,7 @@ namespace SolneNo.Update.UpdateControl.Util
             if (registryKey != null)
             {
                 string[] biosInfo = (string[])((registryKey.GetValue("SystemBiosVersion")));
+                registryKey.Close();
                 if (biosInfo == null)
                 {
                     biosInfo = new string[1];
@@ -173,7 +176,7 @@ namespace SolneNo.Update.UpdateControl.Util
                 {
                     OutBuf = "0";
                 }
-                if (Char.IsDigit(bios[findex + 1]))
+                if (findex + 1 < bios.Length && Char.IsDigit(bios[findex + 1]))
                 {
                     OutBuf += bios[findex + 1].ToString();
                 }

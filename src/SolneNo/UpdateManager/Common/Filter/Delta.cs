@@ -99,11 +99,14 @@ namespace SolneNo.Update.UpdateControl.Filter.Delta
 
             if (projectInConfigXml != projectInRegKey || projectInRegKey == string.Empty)
             {
+                if (key != null)
+                    key.Close();
                 return false;
             }
 
             if (projectInConfigXml == string.Empty)
             {
+                key.Close();
                 return true;
             }
 
@@ -116,6 +119,7 @@ namespace SolneNo.Update.UpdateControl.Filter.Delta
                 object val = key.GetValue(_RegistryPackage.Key.Delta.ToString());
                 if (val != null)
                     deltaRegKey = int.Parse(val.ToString());
+                key.Close();
             }
 
             if (deltaRegKey >= deltaConfig)
