@@ -376,6 +376,10 @@ namespace SolneNo
                 MessageBox.Show(e.ToString(), "RegGetString Exception", MessageBoxButton.OK);
                 return false;
             }
+            finally
+            {
+                if (regkey != null) regkey.Close();
+            }
 
             return true;
         }
@@ -404,6 +408,10 @@ namespace SolneNo
             {
                 MessageBox.Show(e.ToString(), "RegSetString Exception", MessageBoxButton.OK);
                 return false;
+            }
+            finally
+            {
+                if (regkey != null) regkey.Close();
             }
             return true;
         }
@@ -505,12 +513,15 @@ namespace SolneNo
 
             if(DownloadWaiting != null)
             {
-                foreach (AppInfo TargetInfo in DownloadWaiting)
+                lock (DownloadWaiting)
                 {
-                    if (TargetInfo.DownloadIndex == SelectIndex)
+                    foreach (AppInfo TargetInfo in DownloadWaiting)
                     {
-                        IsDownloadIndex = true;
-                        break;
+                        if (TargetInfo.DownloadIndex == SelectIndex)
+                        {
+                            IsDownloadIndex = true;
+                            break;
+                        }
                     }
                 }
             }
@@ -576,6 +587,7 @@ namespace SolneNo
                                 Int32Rect.Empty,
                                 BitmapSizeOptions.FromEmptyOptions());
                             WorkSpace_Icon.Source = imageSource;
+                            DeleteObject(hbitmap);
                             
                         }
                         {
@@ -599,6 +611,9 @@ namespace SolneNo
                 }
             }
         }
+
+        [DllImport("gdi32.dll")]
+        private static extern bool DeleteObject(IntPtr hObject);
 
         private void Apps_MouseEnter(object sender, MouseEventArgs e)
         {
@@ -658,6 +673,10 @@ namespace SolneNo
 
         private void Execute_Button_Click(object sender, System.Windows.RoutedEventArgs e)
         {
+            if (executeButton.Visibility != Visibility.Visible || !executeButton.IsEnabled)
+            {
+                return;  // 더블클릭, Enter 로 불려도 버튼이 숨었거나 꺼져 있으면 (받는 중 등) 태그가 지금 앱의 것이 아니다
+            }
             Process Install = new Process();
             ProcessStartInfo ProcessInfo = new ProcessStartInfo();
             string InstallWorkingDir = "";
@@ -673,7 +692,14 @@ namespace SolneNo
                 }
                 ProcessInfo.UseShellExecute = true;
                 Install.StartInfo = ProcessInfo;
-                Install.Start();
+                try
+                {
+                    Install.Start();
+                }
+                catch (System.ComponentModel.Win32Exception ex)
+                {
+                    int errorCode = ex.NativeErrorCode;
+                }
             }
             else if (executeButton.Tag.ToString() == "Download")
             {
@@ -683,10 +709,14 @@ namespace SolneNo
                     TargetInfo.UpdateURL = "http://" + DownloadPath;
                     TargetInfo.Product = DownloadName;
                     TargetInfo.DownloadIndex = SelectIndex;
-                    DownloadWaiting.Add(TargetInfo);
-                    if (!IsDowning)
+                    lock (DownloadWaiting)
                     {
-                        ThreadPool.QueueUserWorkItem(ProcessDownloadThread);
+                        DownloadWaiting.Add(TargetInfo);
+                        if (!IsDowning)
+                        {
+                            IsDowning = true;
+                            ThreadPool.QueueUserWorkItem(ProcessDownloadThread);
+                        }
                     }
 
                     Cancel_Button_Change();
@@ -719,15 +749,18 @@ namespace SolneNo
             }
             else if (DownloadWaiting != null)
             {
-                int i = 0;
-                foreach (AppInfo TargetInfo in DownloadWaiting)
+                lock (DownloadWaiting)
                 {
-                    if (TargetInfo.DownloadIndex == SelectIndex)
+                    int i = 0;
+                    foreach (AppInfo TargetInfo in DownloadWaiting)
                     {
-                        DownloadWaiting.RemoveAt(i);
-                        break;
+                        if (TargetInfo.DownloadIndex == SelectIndex)
+                        {
+                            DownloadWaiting.RemoveAt(i);
+                            break;
+                        }
+                        i++;
                     }
-                    i++;
                 }
             }
 
@@ -865,10 +898,21 @@ namespace SolneNo
                     }
                 }
 
-                DownloadWaiting.RemoveAt(0);
+                lock (DownloadWaiting)
+                {
+                    DownloadWaiting.RemoveAt(0);
+                }
             }
 
-            IsDowning = false;
+            lock (DownloadWaiting)
+            {
+                IsDowning = false;
+                if (DownloadWaiting.Count != 0)  // 끝나는 사이에 받기를 누른 항목은 새 스레드가 받는다
+                {
+                    IsDowning = true;
+                    ThreadPool.QueueUserWorkItem(ProcessDownloadThread);
+                }
+            }
         }
 
         public static bool ProcessDownloadEach(AppInfo TargetInfo)

@@ -149,7 +149,10 @@ namespace SolneNo.Update.UpdateControl
             }
 
             if(updateKey != null)
+            {
                 Registry.SetValue(updateKey.ToString(), "ErrCode", strRegValue, RegistryValueKind.String);
+                updateKey.Close();
+            }
             
             return retMsg;
         }

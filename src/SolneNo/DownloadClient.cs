@@ -267,6 +267,7 @@ namespace SolneNo
                 {
                     m_lastException = null;
                 }
+                Close();
                 return null;
             }
 
@@ -295,6 +296,10 @@ namespace SolneNo
             catch (Exception _e)
             {
                 MessageBox.Show("m_localFileTmpPath : " + m_localFileTmpPath + "\n" + _e.ToString(), "FileStream Exception", MessageBoxButton.OK);
+                // 임시 파일에 쓸 수 없으면 받지도 옮기지도 않는다.
+                Close();
+                cntWritten = 0;
+                return;
             }
 
             if (fStream != null)
@@ -314,6 +319,7 @@ namespace SolneNo
             BinaryReader binaryReader = new BinaryReader(responseStream, System.Text.Encoding.Default);
 
             byte[] readByte;
+            bool failed = false;
 
             if (binaryReader != null && binary != null)
             {
@@ -339,6 +345,7 @@ namespace SolneNo
                     }
                     catch (Exception)
                     {
+                        failed = true;
                         break;
                     }
                     Thread.Sleep(1);
@@ -352,6 +359,13 @@ namespace SolneNo
                 binaryReader.Close();
             if (fStream != null)
                 fStream.Close();
+
+            // 받다가 끊기면 (네트워크, 디스크) 받은 데까지만 임시 파일에 두고 옮기지 않는다.
+            if (failed)
+            {
+                Close();
+                return;
+            }
 
             string dir = Directory.GetParent(m_localFilePath).FullName;
             if (!File.Exists(dir))
@@ -384,6 +398,10 @@ namespace SolneNo
             cntWritten = 0;
 
             this.PrepareFile(out start);
+            if (File.Exists(m_localFilePath))  // 이어받을 임시 파일이 이미 다 받은 것이어서 PrepareFile 이 옮겼다
+            {
+                return HttpStatusCode.OK;
+            }
             var statusCode = this.PrepareDownload(start, ref cntWritten);
             if (statusCode == null)
             {

@@ -26,7 +26,7 @@ namespace SolneNo
         public static UpdateStepEnum CurrentUpdateStep = UpdateStepEnum.None;
         public static UpdateStepEnum UpdateStepSave = UpdateStepEnum.None;        
         public static SolneNo.Update.UpdateControl.UpdateMain m_updateServer = null;
-        public static ManualResetEvent resetEvent = new ManualResetEvent(false);
+        public static AutoResetEvent resetEvent = new AutoResetEvent(false);
         public static bool IsAlreadyAbortCheck = false;
         public static bool IsFirstExecute = true;
         private Uri notice = null;
@@ -156,7 +156,12 @@ namespace SolneNo
         {            
             UpdateLog.WriteLog(true, "DEBUG: Entering UpdatePage.CreateUpdateList()", UpdateServerResult.OK);
 
-            if (UpdateListBox.ItemsSource != null)
+            bool hasList = false;
+            Application.Current.Dispatcher.Invoke(new Action(() =>
+            {
+                hasList = UpdateListBox.ItemsSource != null;  // 리스트박스는 UI 스레드에서만 읽을 수 있다.
+            }));
+            if (hasList)
             {
                 UpdateLog.WriteLog(true, "DEBUG: Leaving UpdatePage.CreateUpdateList() ListBox != null", UpdateServerResult.OK);
                 return;
@@ -196,7 +201,12 @@ namespace SolneNo
         {
             UpdateLog.WriteLog(true, "DEBUG: Entering UpdatePage.GetUpdateListInfo()", UpdateServerResult.OK);
 
-            if (UpdateListBox.ItemsSource != null)
+            bool hasList = false;
+            Application.Current.Dispatcher.Invoke(new Action(() =>
+            {
+                hasList = UpdateListBox.ItemsSource != null;  // 리스트박스는 UI 스레드에서만 읽을 수 있다.
+            }));
+            if (hasList)
             {
                 UpdateLog.WriteLog(true, "DEBUG: Process UpdatePage.GetUpdateListInfo() ListBox is Null", UpdateServerResult.OK);
                 return;

@@ -190,7 +190,12 @@ namespace SolneNo {
             }
             if(target != null && e.ChangedButton == MouseButton.Left) {
                 if(File.Exists(target.Path)) {
-                    System.Diagnostics.Process.Start(target.Path);
+                    try {
+                        System.Diagnostics.Process.Start(target.Path);
+                    }
+                    catch(Exception ex) {
+                        MessageBox.Show(ex.Message, Properties.Resources.MainWindow_Title);
+                    }
                 }
                 else {
                     new HomePageMsgBox(Properties.Resources.ActivityPage_FileNotExist.Replace("%s", target.Path)).Show();

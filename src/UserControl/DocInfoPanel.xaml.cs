@@ -110,9 +110,11 @@ namespace SolneNo {
                 try {
                     Process.Start(DocItem.Path);
                 }
-                catch(Exception) { }
+                catch(Exception ex) {
+                    MessageBox.Show(ex.Message, Properties.Resources.MainWindow_Title);
+                }
             }
-            else {
+            else if(DocItem != null) {
                 new HomePageMsgBox(Properties.Resources.ActivityPage_FileNotExist.Replace("%s", DocItem.Name)).Show();
             }
         }

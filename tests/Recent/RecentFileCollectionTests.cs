@@ -58,5 +58,23 @@ namespace SolneNo.Tests.Recent
             Assert.Equal(new[] { nextDay }, recent.Files);
             Assert.Equal(new[] { first, nextDay }, raised);
         }
+
+        [Fact]
+        public void Update_SkipsUnreadItem_AndFindsDocsBesideItemWithoutOriginalPath()
+        {
+            var recent = new RecentFileCollection();
+
+            // 사라진 파일은 읽은 것이 없으니 목록에 넣지 않는다
+            recent.Update(new DocItem(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".lnk")), Changed("gone.hwp"));
+            Assert.Empty(recent.Files);
+
+            // 원본 경로를 모르는 항목이 있어도 다른 문서를 찾고 넣는다
+            DateTime day = new DateTime(2024, 6, 3, 9, 0, 0);
+            DocItem unknown = new DocItem("odd", @"C:\Recent\odd.lnk", null, "user", "", day, day);
+            recent.Update(unknown, Changed("odd"));
+            DocItem plan = Doc("plan.hwp", day);
+            recent.Update(plan, Changed("plan.hwp"));
+            Assert.Equal(new[] { unknown, plan }, recent.Files);
+        }
     }
 }

@@ -26,8 +26,8 @@ namespace SolneNo.Update
 
         //입력인자
         private ButtonType Type;
-        //출력인자
-        private ButtonType UserSelected;
+        //출력인자 (버튼을 누르지 않고 닫으면 None)
+        private ButtonType UserSelected = ButtonType.None;
 
 
         /// <summary>
@@ -39,15 +39,15 @@ namespace SolneNo.Update
             {
                 RoutedCommand newCommand = new RoutedCommand();
                 newCommand.InputGestures.Add(new KeyGesture(Key.R, ModifierKeys.Alt));
-                CommandBindings.Add(new CommandBinding(newCommand, Retry_Button_Click));
+                CommandBindings.Add(new CommandBinding(newCommand, Retry_Button_Click, (s, e) => e.CanExecute = Retry_Button.Visibility == Visibility.Visible));
 
                 RoutedCommand newCommand1 = new RoutedCommand();
                 newCommand1.InputGestures.Add(new KeyGesture(Key.S, ModifierKeys.Alt));
-                CommandBindings.Add(new CommandBinding(newCommand1, Agree_Button_Click));
+                CommandBindings.Add(new CommandBinding(newCommand1, Agree_Button_Click, (s, e) => e.CanExecute = Agree_Button.Visibility == Visibility.Visible));
 
                 RoutedCommand newCommand2 = new RoutedCommand();
                 newCommand2.InputGestures.Add(new KeyGesture(Key.C, ModifierKeys.Alt));
-                CommandBindings.Add(new CommandBinding(newCommand2, Cancel_Button_Click));
+                CommandBindings.Add(new CommandBinding(newCommand2, Cancel_Button_Click, (s, e) => e.CanExecute = Cancel_Button.Visibility == Visibility.Visible));
             }
             catch (Exception err)
             {

@@ -33,7 +33,10 @@ namespace SolneNo
                 }
                 catch (Exception e)
                 {
-
+                    Application.Current.Dispatcher.Invoke(new Action(() =>
+                    {
+                        MessageBox.Show("failed to get download list");
+                    }));
                 }
             });
         }
@@ -79,8 +82,18 @@ namespace SolneNo
                     }));
                     if (File.Exists(path))
                     {
-                        var p = Process.Start(path);
-                        p.WaitForExit();
+                        try
+                        {
+                            var p = Process.Start(path);
+                            if (p != null)  // 이미 떠 있는 프로그램이 열면 새 프로세스가 없다
+                            {
+                                p.WaitForExit();
+                            }
+                        }
+                        catch (System.ComponentModel.Win32Exception)
+                        {
+                            // 관리자 권한 요청을 거절하는 등 실행하지 못했다.
+                        }
                     }
                 };
 

@@ -83,7 +83,7 @@ namespace SolneNo
                 return null;
             }
 
-            string ext = Path.GetExtension(filePath).Substring(1).ToLower();
+            string ext = Path.GetExtension(filePath).TrimStart('.').ToLower();
             if (!iconPreset.Keys.Contains(ext))
             {
                 var icon = GetDocInfoIconResource(ext);
@@ -110,7 +110,7 @@ namespace SolneNo
             {
                 return null;
             }
-            string ext = Path.GetExtension(filePath).Substring(1).ToLower();
+            string ext = Path.GetExtension(filePath).TrimStart('.').ToLower();
             if (!shellIcons.ContainsKey(ext))
             {
                 ImageSource image = null;
@@ -122,6 +122,7 @@ namespace SolneNo
                     }
                     MemoryStream m = new MemoryStream();
                     bitmap.Save(m, System.Drawing.Imaging.ImageFormat.Png);
+                    m.Position = 0;
                     image = BitmapFrame.Create(m);
                 }
                 shellIcons[ext] = image;
@@ -136,7 +137,7 @@ namespace SolneNo
             {
                 return null;
             }
-            string ext = Path.GetExtension(filePath).Substring(1).ToLower();
+            string ext = Path.GetExtension(filePath).TrimStart('.').ToLower();
             if (!shellLargeIcons.ContainsKey(ext))
             {
                 ImageSource image = null;
@@ -148,6 +149,7 @@ namespace SolneNo
                     }
                     MemoryStream m = new MemoryStream();
                     bitmap.Save(m, System.Drawing.Imaging.ImageFormat.Png);
+                    m.Position = 0;
                     image = BitmapFrame.Create(m);
                 }
                 shellLargeIcons[ext] = image;

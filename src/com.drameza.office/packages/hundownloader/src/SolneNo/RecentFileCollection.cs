@@ -41,6 +41,8 @@ namespace SolneNo
             }
             catch (Exception e)
             {
+                // 다 읽지 못한 항목은 Path 를 비워 목록에 넣지 않게 한다 (없는 파일과 같다).
+                path = null;
             }
         }
 
@@ -122,7 +124,7 @@ namespace SolneNo
         /// </summary>
         public bool AreEqual(DocItem target)
         {
-            return this.OriginalPath.Equals(target.OriginalPath);
+            return this.OriginalPath != null && this.OriginalPath.Equals(target.OriginalPath);
         }
     }
     
@@ -228,6 +230,10 @@ namespace SolneNo
         /// <param name="e"></param>
         public void Update(DocItem item, FileSystemEventArgs e)
         {
+            if (item.Path == null)  // 사라졌거나 읽지 못한 파일
+            {
+                return;
+            }
             var relevant = this.GetRelevant(item);
             var change = false;
             if (relevant == null)
@@ -293,7 +299,9 @@ namespace SolneNo
             foreach (string file in files) {
                 if (!file.EndsWith(".folder.lnk")) {
                     var item = new DocItem(file);
-                    result.Add(item);
+                    if (item.Path != null) {
+                        result.Add(item);
+                    }
                 }
             }
             if (!sec) {
