@@ -16,6 +16,9 @@ namespace SolneNo.Tests.Protocol
         public StandInServer Server { get; private set; }
         public string DataDir { get; private set; }
 
+        // 대체 서버가 받은 요청의 기록 ("tcp <요청> -> <응답>" 한 줄씩)
+        public StringWriter Log { get; private set; }
+
         public StandInFixture()
         {
             string dir = AppDomain.CurrentDomain.BaseDirectory;
@@ -24,7 +27,8 @@ namespace SolneNo.Tests.Protocol
                 dir = Path.GetDirectoryName(dir);
             }
             DataDir = Path.Combine(dir, "stubs", "UpdateServer", "Data");
-            Server = new StandInServer(DataDir, TextWriter.Null);
+            Log = new StringWriter();
+            Server = new StandInServer(DataDir, Log);
             Server.Start(0, 0);
         }
 

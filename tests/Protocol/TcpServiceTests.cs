@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using Microsoft.Win32;
 using SolneNo.Update.UpdateControl;
 using SolneNo.Update.UpdateControl.Protocol;
@@ -40,6 +41,18 @@ namespace SolneNo.Tests.Protocol
             Assert.Equal(UpdateServerResult.OK_Delay, m_server.Ask(() => TCPService.GetDownloadKeyAndURL(Id, "TalretecUtils_NEO2", "1", "0", false, out url, out key, out delay, 10, out force)));
             Assert.Equal(3, delay);
             Assert.Equal(m_server.Url("cdn/TalretecUtils_NEO2"), url);
+
+            // 업데이트 키가 아직 없는 PC 에서도 요청한다
+            Registry.LocalMachine.DeleteSubKeyTree(TestEnv.UpdateKey);
+            try
+            {
+                Assert.Equal(UpdateServerResult.OK, m_server.Ask(() => TCPService.GetDownloadKeyAndURL(Id, "Torrolix", "1", "0", false, out url, out key, out delay, 10, out force)));
+                Assert.Equal(StandInFixture.MainKey, key);
+            }
+            finally
+            {
+                TestEnv.UseDownloadRoot();
+            }
         }
 
         [Fact]
@@ -87,6 +100,27 @@ namespace SolneNo.Tests.Protocol
             Assert.Equal(UpdateServerResult.OK, m_server.Ask(() => TCPService.ReportPatchStatus(Id, "2026.1;0", true, 10)));
             Assert.Equal(UpdateServerResult.OK, m_server.Ask(() => TCPService.ReportDownloadStatus(Id, "2026.1;0", "2026.1;1", true, 10)));
             Assert.Equal(UpdateServerResult.OK, m_server.Ask(() => TCPService.ReportUpdateStatus(Id, "2026.1;0", "2026.1;1", false, 10)));
+        }
+
+        [Fact]
+        public void ProtocolReports_SendTheCallersStatus()
+        {
+            // ProtocolTCP 를 고정 포트 대신 대체 서버의 포트로 접속시킨다.
+            using (RegistryKey tcp = Registry.LocalMachine.CreateSubKey(TestEnv.UpdateKey + @"\_protocol\tcp"))
+            {
+                tcp.SetValue("Path", "127.0.0.1");
+            }
+            int seen = m_server.Log.ToString().Length;
+            ProtocolTCP protocol = new ProtocolTCP();
+            typeof(ProtocolTCP).GetField("PORT", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(protocol, m_server.Server.TcpPort);
+
+            Assert.Equal(UpdateServerResult.OK, protocol.ReportPatchStatus(Id, "2026.1;0", false, 10));
+            Assert.Equal(UpdateServerResult.OK, protocol.ReportDownloadStatus(Id, "2026.1;0", "2026.1;1", false, 10));
+            Assert.Equal(UpdateServerResult.OK, protocol.ReportUpdateStatus(Id, "2026.1;0", "2026.1;1", false, 10));
+            string log = m_server.Log.ToString().Substring(seen);
+            Assert.Contains("tcp ReportPatchStatus " + Id + " 2026.1;0 False ->", log);
+            Assert.Contains("tcp ReportDownloadStatus " + Id + " 2026.1;0 2026.1;1 False ->", log);
+            Assert.Contains("tcp ReportUpdateStatus " + Id + " 2026.1;0 2026.1;1 False ->", log);
         }
 
         [Fact]

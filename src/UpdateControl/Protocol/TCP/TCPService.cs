@@ -45,12 +45,13 @@ namespace SolneNo.Update.UpdateControl.Protocol.TCP
             }
 
             IPAddress[] ips = hostIPEntry.AddressList;
-            String ipstr = ips[0].ToString();
+            String ipstr = (Array.Find(ips, ip => ip.AddressFamily == AddressFamily.InterNetwork) ?? ips[0]).ToString();
             IPAddress ipAddress = IPAddress.Parse(ipstr);
             IPEndPoint endpoint = new IPEndPoint(ipAddress, port);
 
             bool retval = true;
 
+            Close();
             isOpened = false;
             isAccepted = false;
             socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
@@ -84,7 +85,7 @@ namespace SolneNo.Update.UpdateControl.Protocol.TCP
 
         public static void Close()
         {
-            if (!isAccepted && isOpened && socket.Connected)
+            if (!isAccepted && socket != null)
             {
                 socket.Close();
             }
@@ -224,14 +225,22 @@ namespace SolneNo.Update.UpdateControl.Protocol.TCP
 
             if (!packet00.MakeDataRequestURLKeyFF(uniqueID, product, serial, lastError, noWait))
             {
-                Registry.SetValue(regKey.ToString(), "ErrCode", "", RegistryValueKind.String);
+                if (regKey != null)
+                {
+                    Registry.SetValue(regKey.ToString(), "ErrCode", "", RegistryValueKind.String);
+                    regKey.Close();
+                }
 
                 UpdateLog.WriteLog(true, string.Format("TCPService.GetDownloadKeyAndURL(). packet.MakeDataRequestURLKeyFF() => false"), UpdateServerResult.OK);
 
                 return UpdateServerResult.Error_Process_Packet00;
             }
 
-            Registry.SetValue(regKey.ToString(), "ErrCode", "", RegistryValueKind.String);
+            if (regKey != null)
+            {
+                Registry.SetValue(regKey.ToString(), "ErrCode", "", RegistryValueKind.String);
+                regKey.Close();
+            }
 
 
             retval = SendPacket(ref packet00, true, ref offset, ref length);
@@ -526,6 +535,9 @@ namespace SolneNo.Update.UpdateControl.Protocol.TCP
 		        }
 	        }
 
+            if (regKey != null)
+                regKey.Close();
+
             if (errCode > 0)
             {
                 switch (errCode)
@@ -661,12 +673,13 @@ namespace SolneNo.Update.UpdateControl.Protocol.TCP
         }
 
 
-        //return nBytes == 0 is not Error. can try again. Error is ret < 0
+        //return nBytes == 0 is not Error(EWOULDBLOCK). can try again. Error is ret < 0 (상대가 연결을 닫으면 -1)
         private static int Net_RecvBuf(Socket sock, ref byte[] buf, int idx, int n)
         {
             try
             {
-                return sock.Receive(buf, idx, n, SocketFlags.None);
+                int received = sock.Receive(buf, idx, n, SocketFlags.None);
+                return (received == 0) ? -1 : received;
             }
             catch (SocketException e)
             {

@@ -117,7 +117,7 @@ namespace SolneNo.Update.UpdateControl.Protocol
 
             try
             {
-                serverResult = TCPService.ReportNetfficeAuthStatus(uniqueID, serial, netfficeID, 10);
+                serverResult = TCPService.ReportNetfficeAuthStatus(uniqueID, serial, netfficeID, timeout);
             }
             catch
             {
@@ -141,7 +141,7 @@ namespace SolneNo.Update.UpdateControl.Protocol
 
             try
             {
-                serverResult = TCPService.ReportPatchStatus(uniqueID, curPath, true, 10);
+                serverResult = TCPService.ReportPatchStatus(uniqueID, curPath, status, time);
             }
             catch
             {
@@ -164,7 +164,7 @@ namespace SolneNo.Update.UpdateControl.Protocol
 
             try
             {
-                serverResult = TCPService.ReportDownloadStatus(uniqueID, curPath, newPath, true, 10);
+                serverResult = TCPService.ReportDownloadStatus(uniqueID, curPath, newPath, status, time);
             }
             catch
             {
@@ -199,7 +199,7 @@ namespace SolneNo.Update.UpdateControl.Protocol
 
             try
             {
-                serverResult = TCPService.ReportUpdateStatus(uniqueID, curPath, newPath, true, 10);
+                serverResult = TCPService.ReportUpdateStatus(uniqueID, curPath, newPath, status, time);
             }
             catch
             {
@@ -359,6 +359,9 @@ namespace SolneNo.Update.UpdateControl.Protocol
                 errCode = aa.ToString();
             }
 
+            if (pRegKey != null)
+                pRegKey.Close();
+
 
             GetServerParameter(ref product, out lastUpdate, out productVersion, out pidKey);
 
@@ -489,6 +492,8 @@ namespace SolneNo.Update.UpdateControl.Protocol
                                     Registry.SetValue(regKey.ToString(), "ErrCode", "Error_User_Full", RegistryValueKind.String);
                                 break;
                         }
+                        if (regKey != null)
+                            regKey.Close();
                         TCPService.Close();
                         return serverResult;
                 }

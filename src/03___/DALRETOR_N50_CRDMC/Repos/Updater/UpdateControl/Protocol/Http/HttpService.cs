@@ -50,16 +50,22 @@ namespace SolneNo.Update.UpdateControl.Protocol.Http
 
             if (webResponse != null)
             {
-                StreamReader stream = new StreamReader(webResponse.GetResponseStream(), Encoding.UTF8);
-                if (stream != null)
+                try
                 {
-                    while (!stream.EndOfStream)
+                    StreamReader stream = new StreamReader(webResponse.GetResponseStream(), Encoding.UTF8);
+                    if (stream != null)
                     {
-                        responseString += stream.ReadLine();
+                        while (!stream.EndOfStream)
+                        {
+                            responseString += stream.ReadLine();
+                        }
+                        stream.Close();
                     }
-                    stream.Close();
                 }
-                webResponse.Close();
+                finally
+                {
+                    webResponse.Close();
+                }
             }
 
             return responseString;
@@ -203,72 +209,85 @@ namespace SolneNo.Update.UpdateControl.Protocol.Http
 
             HttpWebRequest webRequest2 = WebRequest.Create(site) as HttpWebRequest;
             WebResponse webResponse2 = null;
+            BinaryReader reader = null;
+            FileStream stream = null;
+            BinaryWriter writer = null;
 
             webRequest2.AddRange((int)seekPos);
 
-            //Response 초기화
-
-            webResponse2 = (HttpWebResponse)webRequest2.GetResponse();
-            BinaryReader reader = new BinaryReader(webResponse2.GetResponseStream(), System.Text.Encoding.UTF8);
-            FileStream stream = new FileStream(localPath, FileMode.Open, FileAccess.Write);
-            stream.Seek(seekPos, SeekOrigin.Begin);
-
-            BinaryWriter writer = null;
-            if (stream != null)
+            try
             {
-                writer = new BinaryWriter(stream);
-            }
+                //Response 초기화
 
-            if (reader != null && writer != null)
-            {
-                int interruptCheckCount = 0;
-                Byte[] chunk;
-                do
+                webResponse2 = (HttpWebResponse)webRequest2.GetResponse();
+                reader = new BinaryReader(webResponse2.GetResponseStream(), System.Text.Encoding.UTF8);
+                stream = new FileStream(localPath, FileMode.Open, FileAccess.Write);
+                stream.Seek(seekPos, SeekOrigin.Begin);
+
+                if (stream != null)
                 {
-                    if (30 <= interruptCheckCount)
+                    writer = new BinaryWriter(stream);
+                }
+
+                if (reader != null && writer != null)
+                {
+                    int interruptCheckCount = 0;
+                    Byte[] chunk;
+                    do
                     {
-                        if (Interrupter.IsAbortedRun_WithEvent())
+                        if (30 <= interruptCheckCount)
                         {
-                            UpdateLog.WriteLog(true, "DEBUG: in HttpService._Download(). Interrupter.IsAbortedRun_WithEvent() == true", UpdateServerResult.OK);
-                            result = UpdateServerResult.Error_UserAbort;
-                            break;
+                            if (Interrupter.IsAbortedRun_WithEvent())
+                            {
+                                UpdateLog.WriteLog(true, "DEBUG: in HttpService._Download(). Interrupter.IsAbortedRun_WithEvent() == true", UpdateServerResult.OK);
+                                result = UpdateServerResult.Error_UserAbort;
+                                break;
+                            }
+
+                            interruptCheckCount = 0;
                         }
 
-                        interruptCheckCount = 0;
-                    }
+                        chunk = reader.ReadBytes(READ_BUFFER_SIZE);
+                        writer.Write(chunk);
+                        interruptCheckCount++;
+                    } while (0 < chunk.Length);
+                }
 
-                    chunk = reader.ReadBytes(READ_BUFFER_SIZE);
-                    writer.Write(chunk);
-                    interruptCheckCount++;
-                } while (0 < chunk.Length);
+                if (stream.Length == webResponse.ContentLength)
+                {
+                    UpdateLog.WriteLog(true, "DEBUG: in HttpService._Download(). fileStream.Length == webResponse.ContentLength", UpdateServerResult.OK);
+                    result = UpdateServerResult.OK;
+                }
             }
-
-            if (stream.Length == webResponse.ContentLength)
+            finally
             {
-                UpdateLog.WriteLog(true, "DEBUG: in HttpService._Download(). fileStream.Length == webResponse.ContentLength", UpdateServerResult.OK);
-                result = UpdateServerResult.OK;
-            }
+                if (reader != null)
+                {
+                    reader.Close();
+                    reader = null;
+                }
 
-            if (reader != null)
-            {
-                reader.Close();
-                reader = null;
-            }
+                if (writer != null)
+                {
+                    writer.Close();
+                    writer = null;
+                }
 
-            if (writer != null)
-            {
-                writer.Close();
-                writer = null;
-            }
+                if (stream != null)
+                {
+                    stream.Close();
+                    stream = null;
+                }
 
-            if (stream != null)
-            {
-                stream.Close();
-                stream = null;
-            }
+                if (webResponse2 != null)
+                {
+                    webResponse2.Close();
+                    webResponse2 = null;
+                }
 
-            webResponse.Close();
-            webResponse = null;
+                webResponse.Close();
+                webResponse = null;
+            }
 
             return result;
         }
