@@ -69,6 +69,10 @@ namespace SolneNo.Update.UpdateControl.Core
             {
                 objectValue = regKey.GetValue("Project");
             }
+            if (regKey != null)
+            {
+                regKey.Close();
+            }
 
             foreach (UpdateItem item in m_packageList)
             {
@@ -279,6 +283,10 @@ namespace SolneNo.Update.UpdateControl.Core
                 {
                     case DoUpdateStep.Download:
                         {
+                            if (item.GetFilter() == null)
+                            {
+                                break;  // _RunUpdateDownload 가 Error_Cannot_Create_Update_Engnie 를 돌려준다
+                            }
                             ProductListBase productList = item.GetFilter().GetProductList();
 
                             foreach (IPrdocutItemBase productItem in productList)
@@ -490,7 +498,14 @@ namespace SolneNo.Update.UpdateControl.Core
                     target.ToLower().CompareTo("smartinput.exe") == 0
                     )
                 {
-                    p.Kill();
+                    try
+                    {
+                        p.Kill();
+                    }
+                    catch
+                    {
+                        // 이미 종료되었거나 다른 계정의 프로세스
+                    }
                 }
                 else
                 {
@@ -679,21 +694,29 @@ namespace SolneNo.Update.UpdateControl.Core
         private string GetMainModuleFilepath(int processId)
         {
             string wmiQuery = "SELECT ProcessId, ExecutablePath FROM Win32_Process WHERE ProcessId = " + processId;
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher(wmiQuery);
-            try
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(wmiQuery))
             {
-                foreach (ManagementObject item in searcher.Get())
+                try
                 {
-                    if (item["ExecutablePath"] != null)
+                    using (ManagementObjectCollection results = searcher.Get())
                     {
-                        object objectProcessID = item["ExecutablePath"];
-                        string id = objectProcessID.ToString();
-                        return id;
+                        foreach (ManagementObject item in results)
+                        {
+                            using (item)
+                            {
+                                if (item["ExecutablePath"] != null)
+                                {
+                                    object objectProcessID = item["ExecutablePath"];
+                                    string id = objectProcessID.ToString();
+                                    return id;
+                                }
+                            }
+                        }
                     }
                 }
+                catch
+                { }
             }
-            catch
-            { }
 
             return null;
         }
@@ -819,7 +842,10 @@ namespace SolneNo.Update.UpdateControl.Core
 
             foreach (DeltaPhase phase in m_processPhase)
             {
-                phase.Finalize();
+                if (item.GetProduct() == phase.GetPackage())
+                {
+                    phase.Finalize();
+                }
             }
 
             if (productList.GetType() == typeof(DeltaProductList))

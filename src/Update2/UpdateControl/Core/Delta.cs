@@ -63,30 +63,31 @@ namespace SolneNo.Update.UpdateControl.Core
 
         private void GetList(string deltaListFile)
         {
-            StreamReader sr = new StreamReader(deltaListFile);
-            string strLine = string.Empty;
-            while (!sr.EndOfStream)
+            using (StreamReader sr = new StreamReader(deltaListFile))
             {
-                strLine = sr.ReadLine();
-                _DeltaStruct ds = new _DeltaStruct();
-                int index = 0;
-                int index2 = strLine.IndexOf(",", index);
+                string strLine = string.Empty;
+                while (!sr.EndOfStream)
+                {
+                    strLine = sr.ReadLine();
+                    _DeltaStruct ds = new _DeltaStruct();
+                    int index = 0;
+                    int index2 = strLine.IndexOf(",", index);
 
 
-                ds.wsDDir = strLine.Substring(index, index2);
-                index = index2 + 1;
-                index2 = strLine.IndexOf(",", index);
-                ds.wsDFile = strLine.Substring(index, index2-index);
-                int type=1;
-                index = index2 + 1;
-                type = int.Parse(strLine.Substring(index));
+                    ds.wsDDir = strLine.Substring(index, index2);
+                    index = index2 + 1;
+                    index2 = strLine.IndexOf(",", index);
+                    ds.wsDFile = strLine.Substring(index, index2-index);
+                    int type=1;
+                    index = index2 + 1;
+                    type = int.Parse(strLine.Substring(index));
 
-                ds.dwType = (_PathTypes)type;
+                    ds.dwType = (_PathTypes)type;
 
-                
-                m_applyList.Add(ds);
+                    
+                    m_applyList.Add(ds);
+                }
             }
-            sr.Close();
         }
 
         private UpdateServerResult LoopPatch()
@@ -225,14 +226,18 @@ namespace SolneNo.Update.UpdateControl.Core
                     if (rk != null)
                     {
                         Microsoft.Win32.Registry.SetValue(@rk.ToString(), "ErrCode", "Error_Cannot_Apply_Delta_After_Delete", Microsoft.Win32.RegistryValueKind.String);
+                        rk.Close();
                     }
+                    fileInfo.Attributes = fileAttribute;
                     return UpdateServerResult.Error_Cannot_Apply_Delta_After_Delete;
                 }
                 File.Move(tempFile, fromFile);
             }
-            else
+            else if (Patch(fromFile, destFile, deltaFile, 0) == false)
             {
-                Patch(fromFile, destFile, deltaFile, 0);
+                UpdateLog.WriteLog("Delta Patch", string.Format("Fail Delta mode. Apply Error  {0}", fromFile));
+                fileInfo.Attributes = fileAttribute;
+                return UpdateServerResult.Error_Cannot_Apply_Delta;
             }
 
             fileInfo = new FileInfo(fromFile);

@@ -12,6 +12,7 @@ using SolneNo.Update.UpdateControl.Filter;
 using SolneNo.Update.UpdateControl.Protocol;
 using SolneNo.Update.UpdateControl.Util;
 using System.Security.Cryptography.X509Certificates;
+using System.Runtime.InteropServices;
 using Path = SolneNo.Update.UpdateControl.Util.Path;
 
 namespace SolneNo.Update.UpdateControl.Core
@@ -254,6 +255,7 @@ namespace SolneNo.Update.UpdateControl.Core
                             {
                                 Registry.SetValue(key.ToString(), "ErrCode", "Error_ReadByteException", RegistryValueKind.String);
                             }
+                            key.Close();
                         }
                     }
                     else
@@ -272,6 +274,7 @@ namespace SolneNo.Update.UpdateControl.Core
                         {
                             //레지스트리에서 인증서가 유효하지 않다는 이유로 설정값 가져오기..
                             Registry.SetValue(key1.ToString(), "ErrCode", "Error_Invalid_Digital_Signature", RegistryValueKind.String);
+                            key1.Close();
                         }
                         return UpdateServerResult.Error_Invalid_Digital_Signature;   // 인증서가 유효하지 않을 경우..
                     }
@@ -440,6 +443,10 @@ namespace SolneNo.Update.UpdateControl.Core
                 UpdateLog.WriteLog(this.m_package, "Begin execute file");
                 result = ExecuteFile(proiteminfo);
                 UpdateLog.WriteLog(this.m_package, "End execute file");
+                if (result != UpdateServerResult.OK)
+                {
+                    return result;
+                }
 
                 EventManager.RaiseNotifyProgress();
 
@@ -479,6 +486,68 @@ namespace SolneNo.Update.UpdateControl.Core
 
 
         #region DigitalSignature
+        private static readonly Guid WINTRUST_ACTION_GENERIC_VERIFY_V2 = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private struct WINTRUST_FILE_INFO
+        {
+            public uint cbStruct;
+            public string pcwszFilePath;
+            public IntPtr hFile;
+            public IntPtr pgKnownSubject;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct WINTRUST_DATA
+        {
+            public uint cbStruct;
+            public IntPtr pPolicyCallbackData;
+            public IntPtr pSIPClientData;
+            public uint dwUIChoice;             // WTD_UI_NONE = 2
+            public uint fdwRevocationChecks;    // WTD_REVOKE_NONE = 0
+            public uint dwUnionChoice;          // WTD_CHOICE_FILE = 1
+            public IntPtr pFile;
+            public uint dwStateAction;          // WTD_STATEACTION_IGNORE = 0
+            public IntPtr hWVTStateData;
+            public IntPtr pwszURLReference;
+            public uint dwProvFlags;
+            public uint dwUIContext;
+        }
+
+        [DllImport("wintrust.dll", ExactSpelling = true, CharSet = CharSet.Unicode)]
+        private static extern int WinVerifyTrust(IntPtr hwnd, [MarshalAs(UnmanagedType.LPStruct)] Guid pgActionID, ref WINTRUST_DATA pWVTData);
+
+        /// <summary>
+        /// 파일의 서명(Authenticode)이 유효하고 신뢰할 수 있는 인증서 체인으로 이어지는지 확인
+        /// </summary>
+        private static bool IsTrustedSignature(string filepath)
+        {
+            WINTRUST_FILE_INFO fileInfo = new WINTRUST_FILE_INFO();
+            fileInfo.cbStruct = (uint)Marshal.SizeOf(typeof(WINTRUST_FILE_INFO));
+            fileInfo.pcwszFilePath = filepath;
+
+            IntPtr pFile = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(WINTRUST_FILE_INFO)));
+            try
+            {
+                Marshal.StructureToPtr(fileInfo, pFile, false);
+
+                WINTRUST_DATA data = new WINTRUST_DATA();
+                data.cbStruct = (uint)Marshal.SizeOf(typeof(WINTRUST_DATA));
+                data.dwUIChoice = 2;
+                data.fdwRevocationChecks = 0;
+                data.dwUnionChoice = 1;
+                data.pFile = pFile;
+                data.dwStateAction = 0;
+
+                return WinVerifyTrust(IntPtr.Zero, WINTRUST_ACTION_GENERIC_VERIFY_V2, ref data) == 0;
+            }
+            finally
+            {
+                Marshal.DestroyStructure(pFile, typeof(WINTRUST_FILE_INFO));
+                Marshal.FreeHGlobal(pFile);
+            }
+        }
+
         /// <summary>
         /// 다운로드 디지털 인증서 확인
         /// </summary>
@@ -488,6 +557,10 @@ namespace SolneNo.Update.UpdateControl.Core
         {
             try
             {
+                // 서명과 인증서 체인이 유효해야 서명자 이름을 본다.
+                if (!IsTrustedSignature(item.DownloadPath))
+                    return false;
+
                 X509Certificate2 cert = new X509Certificate2(item.DownloadPath);
 
                 int nSignature_O = cert.SubjectName.Name.IndexOf(SIGNATURE_O);
@@ -537,6 +610,7 @@ namespace SolneNo.Update.UpdateControl.Core
                 string fileUrl = sw.ReadLine();
                 if (IsVerifyApplyedOK(fileUrl) == false)
                 {
+                    sw.Close();
                     return UpdateServerResult.Not_Set;
                 }
             }
@@ -599,7 +673,7 @@ namespace SolneNo.Update.UpdateControl.Core
 
         public string FileMD5Hash(string filepath)
         {
-            FileStream file = new FileStream(filepath, FileMode.Open);
+            FileStream file = new FileStream(filepath, FileMode.Open, FileAccess.Read);
             System.Security.Cryptography.MD5 md5 = new System.Security.Cryptography.MD5CryptoServiceProvider();
             byte[] retVal = md5.ComputeHash(file);
             file.Close();
@@ -693,9 +767,20 @@ namespace SolneNo.Update.UpdateControl.Core
                     deltaresult = m_Protocol.DeltaError_DownloadFile(deltaVersionpath, originpath); // Path, downloadPath
                     if (deltaresult == UpdateServerResult.OK)
                     {
-                        File.Replace(originpath, savepath, null);
-                        UpdateLog.WriteLog(this.m_package, "DeltaErrorFile Replace Success : " + savepath);
-                        result = UpdateServerResult.TRUE;
+                        try
+                        {
+                            File.Copy(originpath, savepath, true);
+                            UpdateLog.WriteLog(this.m_package, "DeltaErrorFile Replace Success : " + savepath);
+                        }
+                        catch (Exception e)
+                        {
+                            UpdateLog.WriteLog(this.m_package, string.Format("DeltaErrorFile Replace Error. {0} / {1}", savepath, e.Message));
+                            result = UpdateServerResult.Error_Cannot_Apply_Delta;
+                        }
+                    }
+                    else
+                    {
+                        result = UpdateServerResult.Error_Cannot_Apply_Delta;
                     }
                 }
 
@@ -1067,17 +1152,18 @@ namespace SolneNo.Update.UpdateControl.Core
                 string path = XmlPathToLocalPath(xml_path);
 
                 //UpdateAction_Update.exe는 UpdateRenewal가 false 일때! 빠짐으로 자동 업데이트시!에는 업데이트송 실행 빠지는 경우.. (5.5.0.373) 이하 버전에서 자동 업데이트 되어진 경우..
-                RegistryKey registryKey = Registry.LocalMachine.OpenSubKey(@"Software\Talretec\Shared\TalretecUpdate");
-
-                object Obj = null;
-
-                if (registryKey != null && xml_path == @"TalretecUtils\UpdateAction_Update.exe")
+                using (RegistryKey registryKey = Registry.LocalMachine.OpenSubKey(@"Software\Talretec\Shared\TalretecUpdate"))
                 {
-                    Obj = registryKey.GetValue("UpdateRenewal");
+                    object Obj = null;
 
-                    if (Obj != null && Obj.ToString() == "False")
+                    if (registryKey != null && xml_path == @"TalretecUtils\UpdateAction_Update.exe")
                     {
-                        continue;
+                        Obj = registryKey.GetValue("UpdateRenewal");
+
+                        if (Obj != null && Obj.ToString() == "False")
+                        {
+                            continue;
+                        }
                     }
                 }
 
