@@ -211,8 +211,7 @@ namespace SolneNo
             DisplayDateStart = thisMonthStart.AddDays((-1) * (int)thisMonthStart.DayOfWeek);
             DisplayDateEnd = thisMonthEnd.AddDays(7 - (int)thisMonthEnd.DayOfWeek);
 
-            string txt = d.ToString("yyyy. MM");
-            this.monthLabel.Text = txt;
+            this.monthLabel.Text = d.ToString("yyyy. MM");
 
             for (int i = 0; i < 42; i++)
             {

@@ -88,8 +88,6 @@ namespace SolneNo {
         /// 특정 날짜로 스크롤 시킨다. date를 포함하고 있는 날짜가 최상단에 위치하게 된다.
         /// </summary>
         public void ScrollIntoDate(string date) {
-            var correctDate = date;
-
             double lastHeaderPositionY = 0;
             double postFirstHeaderHeight = 0;
             double surplusSpaceHeight = 0;
@@ -105,7 +103,7 @@ namespace SolneNo {
 
             scrollOver = null;
             foreach(ActivityListItem lvItem in StackPanel.Children) {
-                if(lvItem.Header && lvItem.HeaderText.Equals(correctDate)) {
+                if(lvItem.Header && lvItem.HeaderText.Equals(date)) {
                     scrollOver = lvItem;
                 }
                 if(scrollOver == null) {
