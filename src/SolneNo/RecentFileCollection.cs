@@ -291,7 +291,7 @@ namespace SolneNo
         /// 최근 문서 목록 가져오기.
         /// </summary>
         /// <returns></returns>
-        private List<DocItem> GetRecentFiles(string path, bool collective = false, bool sec = false)
+        private List<DocItem> GetRecentFiles(string path, bool collective = false, bool unsorted = false)
         {
             var result = new List<DocItem>();
             Console.WriteLine("reading " + path);
@@ -304,7 +304,7 @@ namespace SolneNo
                     }
                 }
             }
-            if (!sec) {
+            if (!unsorted) {
                 result.Sort((x, y) => y.CompareTo(x));
             }
             return result;
