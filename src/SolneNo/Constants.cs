@@ -26,7 +26,7 @@ namespace SolneNo
 
         internal static readonly string Netffice24Url = "https://www.netffice24.vendor.example/";
 
-        // 오피스 앱: homepage.xaml Tag 100~105 순서
+        // 오피스 앱: HomePage.xaml Tag 100~105 순서
         internal static readonly string[] EssentialAppsArray =
         {
             "Hwp", "HCell", "Hword", "HShow", "Hpdf", "Netffice24"
@@ -72,7 +72,7 @@ namespace SolneNo
             null
         };
 
-        // 도구: homepage.xaml Tag 200~208 순서
+        // 도구: HomePage.xaml Tag 200~208 순서
         internal static readonly string[] ToolsAppsArray =
         {
             "HConfig", "TalretecDic", "TalretecFinder", "TalretecPrivacy", "SmartInput",
