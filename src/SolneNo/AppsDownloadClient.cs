@@ -19,8 +19,7 @@ namespace SolneNo
                 // 최신 버전이 다운로드 폴더에 있는지 확인
                 if (m_target == null) return false;
                 string filePath = Path.Combine(Constants.AppDownloadDir, m_target.Product + "_Setup.exe");
-                bool isComplete = File.Exists(filePath); //To check whether file is exist or not
-                return isComplete;
+                return File.Exists(filePath); //To check whether file is exist or not
             }
         }
         public HttpStatusCode? DownloadApps()

@@ -41,8 +41,7 @@ namespace SolneNo
         public static string CheckImageVisible
         {
             set {
-                string visible = value;
-                SetCheckImage(visible);
+                SetCheckImage(value);
             }
         }
 
@@ -50,8 +49,7 @@ namespace SolneNo
         {
             set
             {
-                UpdateStepEnum phase = value;
-                SetPhase(phase);
+                SetPhase(value);
             }
         }
         public static double DownloadProgressValue
