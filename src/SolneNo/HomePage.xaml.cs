@@ -161,182 +161,152 @@ namespace SolneNo
             }
 
             
+            Canvas temp = null;
+            for (int i = 0; i < EssentialAppsCount; i++)
             {
+                object panel_Canvas = Essential_Panel.FindName(Constants.EssentialAppsArray[i]);
+                if (panel_Canvas == null) continue;
+                Canvas tempCanvas = (Canvas)panel_Canvas;
+                if (tempCanvas != null)
                 {
-                    Canvas temp = null;
+                    string path = Constants.EssentialAppsPath[i];
+                    string value = null;
+                    switch (path)
                     {
-                        {
+                        case "Netffice24.exe":
+                            if (RegGetString(Registry.CurrentUser, Constants.regBrowserUserChoicePath, "Progid", ref value))
                             {
+                                if (RegGetString(Registry.ClassesRoot, value + "\\shell\\open\\command", null, ref ExecutePath))
                                 {
-                                    for (int i = 0; i < EssentialAppsCount; i++)
-                                    {
-                                        {
-                                            object panel_Canvas = Essential_Panel.FindName(Constants.EssentialAppsArray[i]);
-                                            if (panel_Canvas == null) continue;
-                                            {
-                                                Canvas tempCanvas = (Canvas)panel_Canvas;
-                                                if (tempCanvas != null)
-                                                {
-                                                    string path = Constants.EssentialAppsPath[i];
-                                                    string value = null;
-                                                    switch (path)
-                                                    {
-                                                        case "Netffice24.exe":
-                                                            if (RegGetString(Registry.CurrentUser, Constants.regBrowserUserChoicePath, "Progid", ref value))
-                                                            {
-                                                                if (RegGetString(Registry.ClassesRoot, value + "\\shell\\open\\command", null, ref ExecutePath))
-                                                                {
-                                                                    ExecutePath = ExecutePath.Substring(0, ExecutePath.LastIndexOf(".exe") + 4);
-                                                                    ExecutePath = ExecutePath.Replace("\"", "");
-                                                                }
-                                                                else
-                                                                {
-                                                                    ExecutePath = null;
-                                                                }
-                                                            }
-                                                            else
-                                                            {
-                                                                ExecutePath = null;
-                                                            }
-                                                            
-                                                            if (ExecutePath == null)
-                                                            {
-                                                                if (RegGetString(Registry.ClassesRoot, Constants.regBrowserInstallPath, null, ref ExecutePath))
-                                                                {
-                                                                    ExecutePath = ExecutePath.Substring(0, ExecutePath.LastIndexOf(".exe") + 4);
-                                                                    ExecutePath = ExecutePath.Replace("\"", "");
-                                                                }
-                                                                else
-                                                                {
-                                                                    ExecutePath = InstallPath + path;
-                                                                }
-                                                            }
-                                                            break;
-                                                        default:
-                                                            ExecutePath = InstallPath + path;
-                                                            break;
-                                                    }
-                                               
-                                                    if (!File.Exists(ExecutePath) && Constants.EssentialAppsDownloadURL[i] == null)
-                                                    {
-                                                        tempCanvas.Visibility = System.Windows.Visibility.Collapsed;
-                                                        continue;
-                                                    }
-                                                    
-                                                    if (tempCanvas.Visibility == System.Windows.Visibility.Visible)
-                                                    {
-                                                        TextBox tempTextBox = tempCanvas.Children.OfType<TextBox>().FirstOrDefault();
-                                                        if (tempTextBox != null)
-                                                        {
-                                                            tempTextBox.FontSize = FontSize;
-                                                        }
-                                                        if (temp == null)
-                                                        {
-                                                            temp = tempCanvas;
-                                                        }
-                                                    }
-                                                }
-                                            }
-                                        }
-                                    }
-                                    
-                                    if (IsTFOffice == false)
-                                    {
-                                        if (Hword.Visibility == System.Windows.Visibility.Visible && Hwp.Visibility == System.Windows.Visibility.Visible)
-                                        {
-                                            Hword.Visibility = System.Windows.Visibility.Collapsed;
-                                        }
-                                    }
-                                    {
-                                        {
-                                            {
-                                                {
-                                                    {
-                                                        for (int i = 0; i < ToolsAppsCount; i++)
-                                                        {
-                                                            object panel_Canvas = Tools_Panel.FindName(Constants.ToolsAppsArray[i]);
-                                                            if (panel_Canvas == null) continue;
-                                                            {
-                                                                Canvas tempCanvas = (Canvas)panel_Canvas;
-                                                                if (tempCanvas != null)
-                                                                {
-                                                                    string path = Constants.ToolsAppsPath[i];
-                                                                    switch (path)
-                                                                    {
-                                                                        case "Wepubl.exe":
-                                                                            if (RegGetString(Registry.ClassesRoot, Constants.regWepublInstallPath, "", ref ExecutePath))
-                                                                            {
-                                                                                ExecutePath = ExecutePath.Substring(0, ExecutePath.IndexOf("Wepubl.exe")) + "Wepubl.exe";
-                                                                            }
-                                                                            else
-                                                                            {
-                                                                                ExecutePath = InstallPath + path;
-                                                                            }
-                                                                            break;
-                                                                        case "Talkafe.exe":
-                                                                            if (RegGetString(Registry.CurrentUser, Constants.regTalkafeInstallPath, "ProgramPath", ref ExecutePath))
-                                                                            {
-                                                                                ExecutePath = ExecutePath.Substring(0, ExecutePath.IndexOf("Talkafe.exe")) + "Talkafe.exe";
-                                                                            }
-                                                                            else
-                                                                            {
-                                                                                ExecutePath = InstallPath + path;
-                                                                            }
-                                                                            break;
-                                                                        default:
-                                                                            ExecutePath = InstallPath + path;
-                                                                            break;
-                                                                    }
-
-                                                                    if (!File.Exists(ExecutePath) && Constants.ToolsAppsDownloadURL[i] == null)
-                                                                    {
-                                                                        tempCanvas.Visibility = System.Windows.Visibility.Collapsed;
-                                                                        continue;
-                                                                    }
-
-                                                                    if (tempCanvas.Visibility == Visibility.Visible)
-                                                                    {
-                                                                        TextBox tempTextBox = tempCanvas.Children.OfType<TextBox>().FirstOrDefault();
-                                                                        if (tempTextBox != null)
-                                                                        {
-                                                                            tempTextBox.FontSize = FontSize;
-                                                                        }
-                                                                        if (temp == null)
-                                                                        {
-                                                                            temp = tempCanvas;
-                                                                        }
-                                                                    }
-                                                                }
-                                                            }
-                                                        }
-
-                                                        MainProgress = progress;
-                                                        MainProgress_Panel = ProgressBar_Panel;
-                                                        MainProgress_Value = progress_value;
-                                                        DownloadIndex = null;
-                                                        WorkSpace_Panel.Visibility = Visibility.Hidden;
-                                                        if (temp != null)
-                                                        {
-                                                            Apps_MouseButtonDown(temp, null);
-                                                        }
-                                                        {
-                                                            for (int i = 0; i < EssentialAppsCount; i++)
-                                                            {
-                                                                CreateJumpList("오피스 앱", Constants.EssentialAppsName[i], Constants.EssentialAppsToolTip[i], Constants.EssentialAppsPath[i]);
-                                                            }
-                                                            JumpList.SetJumpList(Application.Current, SolneNo_JumpList);
-                                                        }
-                                                    }
-                                                }
-                                            }
-                                        }
-                                    }
+                                    ExecutePath = ExecutePath.Substring(0, ExecutePath.LastIndexOf(".exe") + 4);
+                                    ExecutePath = ExecutePath.Replace("\"", "");
+                                }
+                                else
+                                {
+                                    ExecutePath = null;
                                 }
                             }
+                            else
+                            {
+                                ExecutePath = null;
+                            }
+                            
+                            if (ExecutePath == null)
+                            {
+                                if (RegGetString(Registry.ClassesRoot, Constants.regBrowserInstallPath, null, ref ExecutePath))
+                                {
+                                    ExecutePath = ExecutePath.Substring(0, ExecutePath.LastIndexOf(".exe") + 4);
+                                    ExecutePath = ExecutePath.Replace("\"", "");
+                                }
+                                else
+                                {
+                                    ExecutePath = InstallPath + path;
+                                }
+                            }
+                            break;
+                        default:
+                            ExecutePath = InstallPath + path;
+                            break;
+                    }
+               
+                    if (!File.Exists(ExecutePath) && Constants.EssentialAppsDownloadURL[i] == null)
+                    {
+                        tempCanvas.Visibility = System.Windows.Visibility.Collapsed;
+                        continue;
+                    }
+                    
+                    if (tempCanvas.Visibility == System.Windows.Visibility.Visible)
+                    {
+                        TextBox tempTextBox = tempCanvas.Children.OfType<TextBox>().FirstOrDefault();
+                        if (tempTextBox != null)
+                        {
+                            tempTextBox.FontSize = FontSize;
+                        }
+                        if (temp == null)
+                        {
+                            temp = tempCanvas;
                         }
                     }
                 }
             }
+            
+            if (IsTFOffice == false)
+            {
+                if (Hword.Visibility == System.Windows.Visibility.Visible && Hwp.Visibility == System.Windows.Visibility.Visible)
+                {
+                    Hword.Visibility = System.Windows.Visibility.Collapsed;
+                }
+            }
+            for (int i = 0; i < ToolsAppsCount; i++)
+            {
+                object panel_Canvas = Tools_Panel.FindName(Constants.ToolsAppsArray[i]);
+                if (panel_Canvas == null) continue;
+                Canvas tempCanvas = (Canvas)panel_Canvas;
+                if (tempCanvas != null)
+                {
+                    string path = Constants.ToolsAppsPath[i];
+                    switch (path)
+                    {
+                        case "Wepubl.exe":
+                            if (RegGetString(Registry.ClassesRoot, Constants.regWepublInstallPath, "", ref ExecutePath))
+                            {
+                                ExecutePath = ExecutePath.Substring(0, ExecutePath.IndexOf("Wepubl.exe")) + "Wepubl.exe";
+                            }
+                            else
+                            {
+                                ExecutePath = InstallPath + path;
+                            }
+                            break;
+                        case "Talkafe.exe":
+                            if (RegGetString(Registry.CurrentUser, Constants.regTalkafeInstallPath, "ProgramPath", ref ExecutePath))
+                            {
+                                ExecutePath = ExecutePath.Substring(0, ExecutePath.IndexOf("Talkafe.exe")) + "Talkafe.exe";
+                            }
+                            else
+                            {
+                                ExecutePath = InstallPath + path;
+                            }
+                            break;
+                        default:
+                            ExecutePath = InstallPath + path;
+                            break;
+                    }
+
+                    if (!File.Exists(ExecutePath) && Constants.ToolsAppsDownloadURL[i] == null)
+                    {
+                        tempCanvas.Visibility = System.Windows.Visibility.Collapsed;
+                        continue;
+                    }
+
+                    if (tempCanvas.Visibility == Visibility.Visible)
+                    {
+                        TextBox tempTextBox = tempCanvas.Children.OfType<TextBox>().FirstOrDefault();
+                        if (tempTextBox != null)
+                        {
+                            tempTextBox.FontSize = FontSize;
+                        }
+                        if (temp == null)
+                        {
+                            temp = tempCanvas;
+                        }
+                    }
+                }
+            }
+
+            MainProgress = progress;
+            MainProgress_Panel = ProgressBar_Panel;
+            MainProgress_Value = progress_value;
+            DownloadIndex = null;
+            WorkSpace_Panel.Visibility = Visibility.Hidden;
+            if (temp != null)
+            {
+                Apps_MouseButtonDown(temp, null);
+            }
+            for (int i = 0; i < EssentialAppsCount; i++)
+            {
+                CreateJumpList("오피스 앱", Constants.EssentialAppsName[i], Constants.EssentialAppsToolTip[i], Constants.EssentialAppsPath[i]);
+            }
+            JumpList.SetJumpList(Application.Current, SolneNo_JumpList);
         }
         
         public static bool RegGetString(RegistryKey key, string subKey, string name, ref string retValue)
@@ -566,49 +536,40 @@ namespace SolneNo
                 WorkSpace_Panel.Visibility = Visibility.Visible;
             }
             
+            if (WorkspaceIcon != null)
             {
-                {
-                    {
-
-                        if (WorkspaceIcon != null)
-                        {
-                            BitmapSource sscImageSource = System.Windows.Interop.Imaging.CreateBitmapSourceFromHIcon(
-                                WorkspaceIcon.Handle,
-                                Int32Rect.Empty,
-                                BitmapSizeOptions.FromEmptyOptions());
-                            WorkSpace_Icon.Source = sscImageSource;
-                        }
-                        else if (WorkspaceBitmap != null)
-                        {
-                            IntPtr hbitmap = WorkspaceBitmap.GetHbitmap();
-                            ImageSource imageSource = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(
-                                hbitmap,
-                                IntPtr.Zero,
-                                Int32Rect.Empty,
-                                BitmapSizeOptions.FromEmptyOptions());
-                            WorkSpace_Icon.Source = imageSource;
-                            DeleteObject(hbitmap);
-                            
-                        }
-                        {
-                            if (ExecutePath != null && File.Exists(ExecutePath) && path != "Netffice24.exe")
-                            {
-                                FileVersionInfo MyFileVersion;
-                                MyFileVersion = FileVersionInfo.GetVersionInfo(ExecutePath);
-                                WorkSpace_Version.Visibility = Visibility.Visible;
-                                WorkSpace_Version.Text = "버전 " + MyFileVersion.FileVersion;
-                            }
-                            else
-                            {
-                                WorkSpace_Version.Visibility = Visibility.Hidden;
-                            }
-                            if (WorkspaceName != null)
-                            {
-                                WorkSpace_Name.Text = WorkspaceName;
-                            }
-                        }
-                    }
-                }
+                BitmapSource sscImageSource = System.Windows.Interop.Imaging.CreateBitmapSourceFromHIcon(
+                    WorkspaceIcon.Handle,
+                    Int32Rect.Empty,
+                    BitmapSizeOptions.FromEmptyOptions());
+                WorkSpace_Icon.Source = sscImageSource;
+            }
+            else if (WorkspaceBitmap != null)
+            {
+                IntPtr hbitmap = WorkspaceBitmap.GetHbitmap();
+                ImageSource imageSource = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(
+                    hbitmap,
+                    IntPtr.Zero,
+                    Int32Rect.Empty,
+                    BitmapSizeOptions.FromEmptyOptions());
+                WorkSpace_Icon.Source = imageSource;
+                DeleteObject(hbitmap);
+                
+            }
+            if (ExecutePath != null && File.Exists(ExecutePath) && path != "Netffice24.exe")
+            {
+                FileVersionInfo MyFileVersion;
+                MyFileVersion = FileVersionInfo.GetVersionInfo(ExecutePath);
+                WorkSpace_Version.Visibility = Visibility.Visible;
+                WorkSpace_Version.Text = "버전 " + MyFileVersion.FileVersion;
+            }
+            else
+            {
+                WorkSpace_Version.Visibility = Visibility.Hidden;
+            }
+            if (WorkspaceName != null)
+            {
+                WorkSpace_Name.Text = WorkspaceName;
             }
         }
 
