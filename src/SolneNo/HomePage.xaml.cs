@@ -951,8 +951,7 @@ namespace SolneNo
 
         public static void ProgressValue(double value, double total, int decimalplaces)
         {
-            double doubletemp_value = Math.Round((value * 100) / total, decimalplaces);
-            int temp_value = (Int32)doubletemp_value;
+            int temp_value = (Int32)Math.Round((value * 100) / total, decimalplaces);
 
             MainProgress.Dispatcher.Invoke(new Action(() => { MainProgress.Value = Math.Round((value * 100) / total, decimalplaces); }));
             MainProgress_Value.Dispatcher.Invoke(new Action(() => { MainProgress_Value.Text = temp_value.ToString() + "%"; }));

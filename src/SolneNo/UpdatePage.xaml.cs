@@ -71,8 +71,7 @@ namespace SolneNo
                 {
                     DownloadProgressBar.Value = value;
 
-                    int tmp1 = Convert.ToInt32(value);
-                    DownloadProgressText.Text = tmp1.ToString() + "%";
+                    DownloadProgressText.Text = Convert.ToInt32(value).ToString() + "%";
                 }));
             }
         }
@@ -86,8 +85,7 @@ namespace SolneNo
                 Application.Current.Dispatcher.Invoke(new Action(() => 
                 {
                     tmp = ApplyProgressBar.Value;
-                    int tmp1 = Convert.ToInt32(tmp);
-                    ApplyProgressText.Text = tmp1.ToString() + "%";
+                    ApplyProgressText.Text = Convert.ToInt32(tmp).ToString() + "%";
                 }));
 
                 return tmp;
@@ -98,8 +96,7 @@ namespace SolneNo
                 {
                     ApplyProgressBar.Value = value;
 
-                    int tmp1 = Convert.ToInt32(value);
-                    ApplyProgressText.Text = tmp1.ToString() + "%";
+                    ApplyProgressText.Text = Convert.ToInt32(value).ToString() + "%";
                 }));
             }
         }
