@@ -161,7 +161,7 @@ namespace SolneNo
             }
 
             
-            Canvas temp = null;
+            Canvas firstApp = null;
             for (int i = 0; i < EssentialAppsCount; i++)
             {
                 object panel_Canvas = Essential_Panel.FindName(Constants.EssentialAppsArray[i]);
@@ -222,9 +222,9 @@ namespace SolneNo
                         {
                             tempTextBox.FontSize = FontSize;
                         }
-                        if (temp == null)
+                        if (firstApp == null)
                         {
-                            temp = tempCanvas;
+                            firstApp = tempCanvas;
                         }
                     }
                 }
@@ -285,9 +285,9 @@ namespace SolneNo
                         {
                             tempTextBox.FontSize = FontSize;
                         }
-                        if (temp == null)
+                        if (firstApp == null)
                         {
-                            temp = tempCanvas;
+                            firstApp = tempCanvas;
                         }
                     }
                 }
@@ -298,9 +298,9 @@ namespace SolneNo
             MainProgress_Value = progress_value;
             DownloadIndex = null;
             WorkSpace_Panel.Visibility = Visibility.Hidden;
-            if (temp != null)
+            if (firstApp != null)
             {
-                Apps_MouseButtonDown(temp, null);
+                Apps_MouseButtonDown(firstApp, null);
             }
             for (int i = 0; i < EssentialAppsCount; i++)
             {

@@ -121,7 +121,7 @@ namespace SolneNo
             UpdateList_State.Text = SolneNo.Properties.Resources.UpdatePage_Str_PageMessage_Check;
             UpdateList_State.Visibility = Visibility.Visible;
             UpdateLayout();
-            double tmp = Download_Progress_Title.ActualWidth - Update_Progress_Title.ActualWidth;
+            double titleWidthDiff = Download_Progress_Title.ActualWidth - Update_Progress_Title.ActualWidth;
             Update_Progress_Title.Width = Download_Progress_Title.ActualWidth;
             Download_Progress.Width = Main_Panel.ActualWidth - Download_Progress_Title.ActualWidth - Download_Progress.Margin.Left;
             Update_Progress.Width = Download_Progress.Width;
@@ -130,7 +130,7 @@ namespace SolneNo
             Download_Progress_Text.Margin = new Thickness(forGetProgressPoint.X, forGetProgressPoint.Y, 0, 0);
             Update_Progress_Text.Width = Update_Progress.Width;
             Point forGetProgressPoint2 = Update_Progress.TranslatePoint(new Point(0, 0), Main_Panel);
-            Update_Progress_Text.Margin = new Thickness(forGetProgressPoint2.X + tmp, forGetProgressPoint2.Y, 0, 0);
+            Update_Progress_Text.Margin = new Thickness(forGetProgressPoint2.X + titleWidthDiff, forGetProgressPoint2.Y, 0, 0);
             Point forGetPoint3 = UpdateList.TranslatePoint(new Point(0, 0), Main_Panel);
             UpdateList_State.Margin = new Thickness(forGetPoint3.X, forGetPoint3.Y + (UpdateList.Height / 2) - UpdateList_State.ActualHeight, 28, 0);
             DownloadProgressBar = Download_Progress;
