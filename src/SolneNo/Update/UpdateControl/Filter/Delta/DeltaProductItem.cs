@@ -135,7 +135,6 @@ namespace SolneNo.Update.UpdateControl.Filter.Delta
 			string registRootPath;
 			registRootPath = XmlManager.getAttribute( "Main/VersionInfo", "Package", path ); 
 			if( registRootPath != string.Empty ) {
-				string registFullPath = registRootPath + @"\" + m_productName;
 				Microsoft.Win32.RegistryKey registryKey = null;
 				RegistryConfig.OpenUpdateHKLM(ref registryKey, registRootPath + @"\" + m_productName);
 				if( registryKey != null ) {
