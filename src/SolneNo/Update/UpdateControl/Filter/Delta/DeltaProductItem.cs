@@ -108,27 +108,27 @@ namespace SolneNo.Update.UpdateControl.Filter.Delta
 		private void SetDeltaIndex( string path )
 		{
 			string temp;
-			string beginStr;
+			string deltaPrefix;
 			string projectStr;
 			//
 			projectStr = XmlManager.getAttribute( "Main/Product/" + m_productName, "Project",	path );
-			beginStr = _IniPackage.Key.Delta.ToString();
+			deltaPrefix = _IniPackage.Key.Delta.ToString();
 			//
 			m_beginDeltaIndex = 0;
 			//
 			temp = XmlManager.getAttribute( "Main/Product/" + m_productName, "End",	path );
 			if( temp != projectStr )
-				m_endDeltaIndex = int.Parse( temp.Substring( beginStr.Length ) ) + 1;
+				m_endDeltaIndex = int.Parse( temp.Substring( deltaPrefix.Length ) ) + 1;
 			//
 			temp = XmlManager.getAttribute( "Main/Product/" + m_productName, "Begin",	path );
 			if( temp == projectStr )
 				m_beginDeltaIndex = 0;
 			else
 			{
-				if( beginStr.Length < temp.Length )
+				if( deltaPrefix.Length < temp.Length )
 				{
 					// 설치된 delta 값
-					m_beginDeltaIndex = int.Parse( temp.Substring( beginStr.Length ) ) + 1;
+					m_beginDeltaIndex = int.Parse( temp.Substring( deltaPrefix.Length ) ) + 1;
 				}
 			}
 			//
@@ -160,9 +160,9 @@ namespace SolneNo.Update.UpdateControl.Filter.Delta
 				return;
 			}
 			//
-			if( beginStr.Length < temp.Length )
+			if( deltaPrefix.Length < temp.Length )
 			{
-				m_endDeltaIndex = int.Parse( temp.Substring( beginStr.Length ) ) + 1;
+				m_endDeltaIndex = int.Parse( temp.Substring( deltaPrefix.Length ) ) + 1;
 			}
 		}
 		//
@@ -582,7 +582,7 @@ namespace SolneNo.Update.UpdateControl.Filter.Delta
 			ReleaseDelta = int.Parse( temp );
 			//
 			if( bFoundSelfUpdate == true ) {
-				string selfUpdateProduct = XmlManager.getAttribute( "Main/Product/TalretecUpdate", "Project", path );
+				string selfUpdateProject = XmlManager.getAttribute( "Main/Product/TalretecUpdate", "Project", path );
 				string selfUpdateDelta = "0";
 				if( Count == 1 )
 					m_OnlySelfUpdate = true;
@@ -591,7 +591,7 @@ namespace SolneNo.Update.UpdateControl.Filter.Delta
 					Add( selfUpdateItem );
 				}
 				//
-				UpdateMain.m_SelfUpdateProject = selfUpdateProduct;
+				UpdateMain.m_SelfUpdateProject = selfUpdateProject;
 				UpdateMain.m_SelfUpdateDelta = selfUpdateDelta;
 				//
 				UpdateMain.m_UtilsProject = ReleaseProject;
@@ -681,11 +681,11 @@ namespace SolneNo.Update.UpdateControl.Filter.Delta
 		private void SetApplyPossible( string path )
 		{
 			string registRootPath;
-			string product;
+			string project;
 			string deltaMaxStr;
 			//
 			registRootPath = XmlManager.getAttribute( "Main/VersionInfo", "Package", path ); 
-			product = XmlManager.getAttribute( "Main/VersionInfo", "Project",	path );
+			project = XmlManager.getAttribute( "Main/VersionInfo", "Project",	path );
 			//
 			string localProject = "";
 			Microsoft.Win32.RegistryKey registryKey = null;
@@ -698,7 +698,7 @@ namespace SolneNo.Update.UpdateControl.Filter.Delta
 				registryKey.Close();
 				registryKey = null;
 			}
-			m_applyPossibleMain = product != localProject ? true : false;			
+			m_applyPossibleMain = project != localProject ? true : false;			
 			//
 			deltaMaxStr = XmlManager.getAttribute( "Main/VersionInfo", "Delta",	path );	
 			m_applyPossibleEndDelta = int.Parse( deltaMaxStr ) + 1;
