@@ -37,17 +37,17 @@ namespace SolneNo.Update
         {
             try
             {
-                RoutedCommand newCommand = new RoutedCommand();
-                newCommand.InputGestures.Add(new KeyGesture(Key.R, ModifierKeys.Alt));
-                CommandBindings.Add(new CommandBinding(newCommand, Retry_Button_Click, (s, e) => e.CanExecute = Retry_Button.Visibility == Visibility.Visible));
+                RoutedCommand retryCommand = new RoutedCommand();
+                retryCommand.InputGestures.Add(new KeyGesture(Key.R, ModifierKeys.Alt));
+                CommandBindings.Add(new CommandBinding(retryCommand, Retry_Button_Click, (s, e) => e.CanExecute = Retry_Button.Visibility == Visibility.Visible));
 
-                RoutedCommand newCommand1 = new RoutedCommand();
-                newCommand1.InputGestures.Add(new KeyGesture(Key.S, ModifierKeys.Alt));
-                CommandBindings.Add(new CommandBinding(newCommand1, Agree_Button_Click, (s, e) => e.CanExecute = Agree_Button.Visibility == Visibility.Visible));
+                RoutedCommand agreeCommand = new RoutedCommand();
+                agreeCommand.InputGestures.Add(new KeyGesture(Key.S, ModifierKeys.Alt));
+                CommandBindings.Add(new CommandBinding(agreeCommand, Agree_Button_Click, (s, e) => e.CanExecute = Agree_Button.Visibility == Visibility.Visible));
 
-                RoutedCommand newCommand2 = new RoutedCommand();
-                newCommand2.InputGestures.Add(new KeyGesture(Key.C, ModifierKeys.Alt));
-                CommandBindings.Add(new CommandBinding(newCommand2, Cancel_Button_Click, (s, e) => e.CanExecute = Cancel_Button.Visibility == Visibility.Visible));
+                RoutedCommand cancelCommand = new RoutedCommand();
+                cancelCommand.InputGestures.Add(new KeyGesture(Key.C, ModifierKeys.Alt));
+                CommandBindings.Add(new CommandBinding(cancelCommand, Cancel_Button_Click, (s, e) => e.CanExecute = Cancel_Button.Visibility == Visibility.Visible));
             }
             catch (Exception err)
             {

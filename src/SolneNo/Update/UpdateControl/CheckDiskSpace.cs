@@ -99,10 +99,10 @@ namespace SolneNo.Update.UpdateControl
                 return;
             }
 
-            IPrdocutItemBase item1 = obj as IPrdocutItemBase;
-            if (item1 != null)
+            IPrdocutItemBase item = obj as IPrdocutItemBase;
+            if (item != null)
             {
-                ResearchItem(item1);
+                ResearchItem(item);
             }
         }
 

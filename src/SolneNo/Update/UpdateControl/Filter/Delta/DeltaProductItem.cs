@@ -262,29 +262,29 @@ namespace SolneNo.Update.UpdateControl.Filter.Delta
 				else {
 					Microsoft.Win32.RegistryKey registryKeyLocales = Registry.CurrentUser.OpenSubKey(@"Software\TALRETEC\Global Settings\10.0\User Locales");
 					Microsoft.Win32.RegistryKey registryKeyLocalesLocalMachine = Registry.LocalMachine.OpenSubKey(@"Software\TALRETEC\Global Settings\10.0\User Locales");
-					object objValue1 = null;
-					object objValue2 = null;
+					object userLcid = null;
+					object machineLcid = null;
 					System.Globalization.CultureInfo ci = System.Globalization.CultureInfo.InstalledUICulture;
 					//
 					if( registryKeyLocales != null ) {
-						objValue1 = registryKeyLocales.GetValue("LCID");
+						userLcid = registryKeyLocales.GetValue("LCID");
 						registryKeyLocales.Close();
 					}
 					//
 					if( registryKeyLocalesLocalMachine != null ) {
-						objValue2 = registryKeyLocalesLocalMachine.GetValue("LCID");
+						machineLcid = registryKeyLocalesLocalMachine.GetValue("LCID");
 						registryKeyLocalesLocalMachine.Close();
 					}
 					//
 					int intLCIDValue = 0;
-					if( objValue1 == null && objValue2 == null ) {
+					if( userLcid == null && machineLcid == null ) {
 						intLCIDValue = ci.LCID;
 					}
-					else if( objValue1 != null ) {
-						intLCIDValue = (int) objValue1;
+					else if( userLcid != null ) {
+						intLCIDValue = (int) userLcid;
 					}
-					else if( objValue2 != null ) {
-						intLCIDValue = (int) objValue2;
+					else if( machineLcid != null ) {
+						intLCIDValue = (int) machineLcid;
 					}
 					//
 					switch( intLCIDValue ) {
