@@ -110,21 +110,21 @@ namespace SolneNo.Update.UpdateControl
                 productNameEx = "ProductName_Enu";
             else
             {
-                RegistryKey structure_CU = Registry.CurrentUser.OpenSubKey("Software\\TALRETEC\\Global Settings\\10.0\\User Locales");
-                RegistryKey structure_LM = Registry.LocalMachine.OpenSubKey("Software\\TALRETEC\\Global Settings\\10.0\\User Locales");
+                RegistryKey localesKey_CU = Registry.CurrentUser.OpenSubKey("Software\\TALRETEC\\Global Settings\\10.0\\User Locales");
+                RegistryKey localesKey_LM = Registry.LocalMachine.OpenSubKey("Software\\TALRETEC\\Global Settings\\10.0\\User Locales");
                 object LCID_CU = null;
                 object LCID_LM = null;
                 System.Globalization.CultureInfo currentSetting = System.Globalization.CultureInfo.InstalledUICulture;
 
-                if (structure_CU != null)
+                if (localesKey_CU != null)
                 {
-                    LCID_CU = structure_CU.GetValue("LCID");
-                    structure_CU.Close();
+                    LCID_CU = localesKey_CU.GetValue("LCID");
+                    localesKey_CU.Close();
                 }
-                if (structure_LM != null)
+                if (localesKey_LM != null)
                 {
-                    LCID_LM = structure_LM.GetValue("LCID");
-                    structure_LM.Close();
+                    LCID_LM = localesKey_LM.GetValue("LCID");
+                    localesKey_LM.Close();
                 }
 
                 int LCID_INT = 0;

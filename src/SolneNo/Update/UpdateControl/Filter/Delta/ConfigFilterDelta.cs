@@ -134,8 +134,8 @@ namespace SolneNo.Update.UpdateControl.Filter.Delta
         {
             if (m_productList.IndexOf(removeSelect) >= 0)
             {
-                DeltaProductItem package = removeSelect as DeltaProductItem;
-                package.EnableRemoveMark(except);
+                DeltaProductItem item = removeSelect as DeltaProductItem;
+                item.EnableRemoveMark(except);
             }
         }
 
