@@ -108,34 +108,33 @@ namespace SolneNo.Update.UpdateControl.Filter.Delta
 		private void SetDeltaIndex( string path )
 		{
 			string temp;
-			string beginStr;
+			string deltaPrefix;
 			string projectStr;
 			//
 			projectStr = XmlManager.getAttribute( "Main/Product/" + m_productName, "Project",	path );
-			beginStr = _IniPackage.Key.Delta.ToString();
+			deltaPrefix = _IniPackage.Key.Delta.ToString();
 			//
 			m_beginDeltaIndex = 0;
 			//
 			temp = XmlManager.getAttribute( "Main/Product/" + m_productName, "End",	path );
 			if( temp != projectStr )
-				m_endDeltaIndex = int.Parse( temp.Substring( beginStr.Length ) ) + 1;
+				m_endDeltaIndex = int.Parse( temp.Substring( deltaPrefix.Length ) ) + 1;
 			//
 			temp = XmlManager.getAttribute( "Main/Product/" + m_productName, "Begin",	path );
 			if( temp == projectStr )
 				m_beginDeltaIndex = 0;
 			else
 			{
-				if( beginStr.Length < temp.Length )
+				if( deltaPrefix.Length < temp.Length )
 				{
 					// 설치된 delta 값
-					m_beginDeltaIndex = int.Parse( temp.Substring( beginStr.Length ) ) + 1;
+					m_beginDeltaIndex = int.Parse( temp.Substring( deltaPrefix.Length ) ) + 1;
 				}
 			}
 			//
 			string registRootPath;
 			registRootPath = XmlManager.getAttribute( "Main/VersionInfo", "Package", path ); 
 			if( registRootPath != string.Empty ) {
-				string registFullPath = registRootPath + @"\" + m_productName;
 				Microsoft.Win32.RegistryKey registryKey = null;
 				RegistryConfig.OpenUpdateHKLM(ref registryKey, registRootPath + @"\" + m_productName);
 				if( registryKey != null ) {
@@ -161,9 +160,9 @@ namespace SolneNo.Update.UpdateControl.Filter.Delta
 				return;
 			}
 			//
-			if( beginStr.Length < temp.Length )
+			if( deltaPrefix.Length < temp.Length )
 			{
-				m_endDeltaIndex = int.Parse( temp.Substring( beginStr.Length ) ) + 1;
+				m_endDeltaIndex = int.Parse( temp.Substring( deltaPrefix.Length ) ) + 1;
 			}
 		}
 		//
@@ -263,29 +262,29 @@ namespace SolneNo.Update.UpdateControl.Filter.Delta
 				else {
 					Microsoft.Win32.RegistryKey registryKeyLocales = Registry.CurrentUser.OpenSubKey(@"Software\TALRETEC\Global Settings\10.0\User Locales");
 					Microsoft.Win32.RegistryKey registryKeyLocalesLocalMachine = Registry.LocalMachine.OpenSubKey(@"Software\TALRETEC\Global Settings\10.0\User Locales");
-					object objValue1 = null;
-					object objValue2 = null;
+					object userLcid = null;
+					object machineLcid = null;
 					System.Globalization.CultureInfo ci = System.Globalization.CultureInfo.InstalledUICulture;
 					//
 					if( registryKeyLocales != null ) {
-						objValue1 = registryKeyLocales.GetValue("LCID");
+						userLcid = registryKeyLocales.GetValue("LCID");
 						registryKeyLocales.Close();
 					}
 					//
 					if( registryKeyLocalesLocalMachine != null ) {
-						objValue2 = registryKeyLocalesLocalMachine.GetValue("LCID");
+						machineLcid = registryKeyLocalesLocalMachine.GetValue("LCID");
 						registryKeyLocalesLocalMachine.Close();
 					}
 					//
 					int intLCIDValue = 0;
-					if( objValue1 == null && objValue2 == null ) {
+					if( userLcid == null && machineLcid == null ) {
 						intLCIDValue = ci.LCID;
 					}
-					else if( objValue1 != null ) {
-						intLCIDValue = (int) objValue1;
+					else if( userLcid != null ) {
+						intLCIDValue = (int) userLcid;
 					}
-					else if( objValue2 != null ) {
-						intLCIDValue = (int) objValue2;
+					else if( machineLcid != null ) {
+						intLCIDValue = (int) machineLcid;
 					}
 					//
 					switch( intLCIDValue ) {
@@ -583,7 +582,7 @@ namespace SolneNo.Update.UpdateControl.Filter.Delta
 			ReleaseDelta = int.Parse( temp );
 			//
 			if( bFoundSelfUpdate == true ) {
-				string selfUpdateProduct = XmlManager.getAttribute( "Main/Product/TalretecUpdate", "Project", path );
+				string selfUpdateProject = XmlManager.getAttribute( "Main/Product/TalretecUpdate", "Project", path );
 				string selfUpdateDelta = "0";
 				if( Count == 1 )
 					m_OnlySelfUpdate = true;
@@ -592,7 +591,7 @@ namespace SolneNo.Update.UpdateControl.Filter.Delta
 					Add( selfUpdateItem );
 				}
 				//
-				UpdateMain.m_SelfUpdateProject = selfUpdateProduct;
+				UpdateMain.m_SelfUpdateProject = selfUpdateProject;
 				UpdateMain.m_SelfUpdateDelta = selfUpdateDelta;
 				//
 				UpdateMain.m_UtilsProject = ReleaseProject;
@@ -682,11 +681,11 @@ namespace SolneNo.Update.UpdateControl.Filter.Delta
 		private void SetApplyPossible( string path )
 		{
 			string registRootPath;
-			string product;
+			string project;
 			string deltaMaxStr;
 			//
 			registRootPath = XmlManager.getAttribute( "Main/VersionInfo", "Package", path ); 
-			product = XmlManager.getAttribute( "Main/VersionInfo", "Project",	path );
+			project = XmlManager.getAttribute( "Main/VersionInfo", "Project",	path );
 			//
 			string localProject = "";
 			Microsoft.Win32.RegistryKey registryKey = null;
@@ -699,7 +698,7 @@ namespace SolneNo.Update.UpdateControl.Filter.Delta
 				registryKey.Close();
 				registryKey = null;
 			}
-			m_applyPossibleMain = product != localProject ? true : false;			
+			m_applyPossibleMain = project != localProject ? true : false;			
 			//
 			deltaMaxStr = XmlManager.getAttribute( "Main/VersionInfo", "Delta",	path );	
 			m_applyPossibleEndDelta = int.Parse( deltaMaxStr ) + 1;
