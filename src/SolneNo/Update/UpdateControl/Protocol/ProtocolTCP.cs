@@ -129,7 +129,7 @@ namespace SolneNo.Update.UpdateControl.Protocol
             return serverResult;
         }
 
-        public override UpdateServerResult ReportPatchStatus(string uniqueID, string curPath, bool status, int time)
+        public override UpdateServerResult ReportPatchStatus(string uniqueID, string curPatch, bool status, int time)
         {
             UpdateServerResult serverResult = UpdateServerResult.Not_Set;
 
@@ -141,7 +141,7 @@ namespace SolneNo.Update.UpdateControl.Protocol
 
             try
             {
-                serverResult = TCPService.ReportPatchStatus(uniqueID, curPath, status, time);
+                serverResult = TCPService.ReportPatchStatus(uniqueID, curPatch, status, time);
             }
             catch
             {
@@ -152,7 +152,7 @@ namespace SolneNo.Update.UpdateControl.Protocol
             TCPService.Close();
             return serverResult;
         }
-        public override UpdateServerResult ReportDownloadStatus(string uniqueID, string curPath, string newPath, bool status, int time)
+        public override UpdateServerResult ReportDownloadStatus(string uniqueID, string curPatch, string newPatch, bool status, int time)
         {
             UpdateServerResult serverResult = UpdateServerResult.Not_Set;
 
@@ -164,7 +164,7 @@ namespace SolneNo.Update.UpdateControl.Protocol
 
             try
             {
-                serverResult = TCPService.ReportDownloadStatus(uniqueID, curPath, newPath, status, time);
+                serverResult = TCPService.ReportDownloadStatus(uniqueID, curPatch, newPatch, status, time);
             }
             catch
             {
@@ -187,7 +187,7 @@ namespace SolneNo.Update.UpdateControl.Protocol
             return UpdateServerResult.OK;
         }
 
-        public override UpdateServerResult ReportUpdateStatus(string uniqueID, string curPath, string newPath, bool status, int time)
+        public override UpdateServerResult ReportUpdateStatus(string uniqueID, string curPatch, string newPatch, bool status, int time)
         {
             UpdateServerResult serverResult = UpdateServerResult.Not_Set;
 
@@ -199,7 +199,7 @@ namespace SolneNo.Update.UpdateControl.Protocol
 
             try
             {
-                serverResult = TCPService.ReportUpdateStatus(uniqueID, curPath, newPath, status, time);
+                serverResult = TCPService.ReportUpdateStatus(uniqueID, curPatch, newPatch, status, time);
             }
             catch
             {
