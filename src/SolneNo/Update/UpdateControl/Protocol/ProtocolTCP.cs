@@ -38,19 +38,15 @@ namespace SolneNo.Update.UpdateControl.Protocol
             try
             {
                 string host = GetRegServerPath();
-                System.Net.IPHostEntry ipHost = System.Net.Dns.GetHostEntry(host); 
+                System.Net.Dns.GetHostEntry(host); 
             }
             catch
             {
                 return UpdateServerResult.Error_Dissconnect_Network;
             }       
-            m_subDirectory=string.Empty;
-
-            UpdateServerResult res = UpdateServerResult.OK;
-
             m_subDirectory = string.Empty;
                         
-            return res;        
+            return UpdateServerResult.OK;        
         }
 
         /// <summary>
@@ -280,8 +276,7 @@ namespace SolneNo.Update.UpdateControl.Protocol
         /// <returns></returns>
         public override UpdateServerResult GetCDN(string productName, ref string cdnPath, ref string encodingKey, ref int delayTime)
         {
-            UpdateServerResult serverResult = MakeCDNPath(ref cdnPath, ref encodingKey, productName, ref delayTime);
-            return serverResult;
+            return MakeCDNPath(ref cdnPath, ref encodingKey, productName, ref delayTime);
         }
 
         /// <summary>
