@@ -219,7 +219,7 @@ namespace SolneNo.Update.UpdateControl.Protocol.Http
             {
                 //Response 초기화
 
-                webResponse2 = (HttpWebResponse)webRequest2.GetResponse();
+                webResponse2 = webRequest2.GetResponse();
                 reader = new BinaryReader(webResponse2.GetResponseStream(), System.Text.Encoding.UTF8);
                 stream = new FileStream(localPath, FileMode.Open, FileAccess.Write);
                 stream.Seek(seekPos, SeekOrigin.Begin);
@@ -561,20 +561,20 @@ namespace SolneNo.Update.UpdateControl.Protocol.Http
             }
 
             int start = length;
-            int rl = 0;
-            int cl = 0;
+            int recvLength = 0;
+            int contentsLength = 0;
             bool bFullDown = false;
-            result = _DownloadByRange(url, localFile, start, out rl, out cl);
+            result = _DownloadByRange(url, localFile, start, out recvLength, out contentsLength);
             if (result != UpdateServerResult.OK)
             {
                 return result;
             }
             else
             {
-                if (0 < rl && rl == cl)
+                if (0 < recvLength && recvLength == contentsLength)
                 {
                     bFullDown = true;
-                    length += cl;
+                    length += contentsLength;
                 }
             }
 
