@@ -684,7 +684,7 @@ namespace SolneNo.Update.UpdateControl.Protocol.TCP
             catch (SocketException e)
             {
                 int error = e.ErrorCode;
-                return (error == 10035) ? 0 : -error;	//EWOULDBLOCK가 아닐 때, 결과값을 음수로 리턴
+                return (error == (int)SocketError.WouldBlock) ? 0 : -error;	//EWOULDBLOCK가 아닐 때, 결과값을 음수로 리턴
             }
             catch (System.ObjectDisposedException)
             {
@@ -706,7 +706,7 @@ namespace SolneNo.Update.UpdateControl.Protocol.TCP
             catch (SocketException e)
             {
                 int error = e.ErrorCode;
-                return (error == 10035) ? 0 : -error;	//EWOULDBLOCK가 아닐 때, 결과값을 음수로 리턴
+                return (error == (int)SocketError.WouldBlock) ? 0 : -error;	//EWOULDBLOCK가 아닐 때, 결과값을 음수로 리턴
             }
             catch (Exception)
             {
