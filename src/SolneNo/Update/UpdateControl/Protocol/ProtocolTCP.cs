@@ -38,19 +38,15 @@ namespace SolneNo.Update.UpdateControl.Protocol
             try
             {
                 string host = GetRegServerPath();
-                System.Net.IPHostEntry ipHost = System.Net.Dns.GetHostEntry(host); 
+                System.Net.Dns.GetHostEntry(host); 
             }
             catch
             {
                 return UpdateServerResult.Error_Dissconnect_Network;
             }       
-            m_subDirectory=string.Empty;
-
-            UpdateServerResult res = UpdateServerResult.OK;
-
             m_subDirectory = string.Empty;
                         
-            return res;        
+            return UpdateServerResult.OK;        
         }
 
         /// <summary>
@@ -129,7 +125,7 @@ namespace SolneNo.Update.UpdateControl.Protocol
             return serverResult;
         }
 
-        public override UpdateServerResult ReportPatchStatus(string uniqueID, string curPath, bool status, int time)
+        public override UpdateServerResult ReportPatchStatus(string uniqueID, string curPatch, bool status, int time)
         {
             UpdateServerResult serverResult = UpdateServerResult.Not_Set;
 
@@ -141,7 +137,7 @@ namespace SolneNo.Update.UpdateControl.Protocol
 
             try
             {
-                serverResult = TCPService.ReportPatchStatus(uniqueID, curPath, status, time);
+                serverResult = TCPService.ReportPatchStatus(uniqueID, curPatch, status, time);
             }
             catch
             {
@@ -152,7 +148,7 @@ namespace SolneNo.Update.UpdateControl.Protocol
             TCPService.Close();
             return serverResult;
         }
-        public override UpdateServerResult ReportDownloadStatus(string uniqueID, string curPath, string newPath, bool status, int time)
+        public override UpdateServerResult ReportDownloadStatus(string uniqueID, string curPatch, string newPatch, bool status, int time)
         {
             UpdateServerResult serverResult = UpdateServerResult.Not_Set;
 
@@ -164,7 +160,7 @@ namespace SolneNo.Update.UpdateControl.Protocol
 
             try
             {
-                serverResult = TCPService.ReportDownloadStatus(uniqueID, curPath, newPath, status, time);
+                serverResult = TCPService.ReportDownloadStatus(uniqueID, curPatch, newPatch, status, time);
             }
             catch
             {
@@ -187,7 +183,7 @@ namespace SolneNo.Update.UpdateControl.Protocol
             return UpdateServerResult.OK;
         }
 
-        public override UpdateServerResult ReportUpdateStatus(string uniqueID, string curPath, string newPath, bool status, int time)
+        public override UpdateServerResult ReportUpdateStatus(string uniqueID, string curPatch, string newPatch, bool status, int time)
         {
             UpdateServerResult serverResult = UpdateServerResult.Not_Set;
 
@@ -199,7 +195,7 @@ namespace SolneNo.Update.UpdateControl.Protocol
 
             try
             {
-                serverResult = TCPService.ReportUpdateStatus(uniqueID, curPath, newPath, status, time);
+                serverResult = TCPService.ReportUpdateStatus(uniqueID, curPatch, newPatch, status, time);
             }
             catch
             {
@@ -280,8 +276,7 @@ namespace SolneNo.Update.UpdateControl.Protocol
         /// <returns></returns>
         public override UpdateServerResult GetCDN(string productName, ref string cdnPath, ref string encodingKey, ref int delayTime)
         {
-            UpdateServerResult serverResult = MakeCDNPath(ref cdnPath, ref encodingKey, productName, ref delayTime);
-            return serverResult;
+            return MakeCDNPath(ref cdnPath, ref encodingKey, productName, ref delayTime);
         }
 
         /// <summary>
