@@ -18,7 +18,7 @@ namespace SolneNo.Update.UpdateControl.Core
         }
 
         public delegate void Event_AfterPatchFile(object sender, string file, string fullpath);
-        public delegate bool Event_BeginPatchFile(object sender, string file, string fullpath, ref bool skip);
+        public delegate bool Event_BeginPatchFile(object sender, string file, string fullpath, ref bool abort);
 
         public event Event_BeginPatchFile BeginPatchFile;
         public event Event_AfterPatchFile AfterPatchFile;
@@ -126,7 +126,7 @@ namespace SolneNo.Update.UpdateControl.Core
                 return UpdateServerResult.FALSE;
             }
 
-            bool skip;
+            bool abort;
 
             FileInfo fi = new FileInfo(fromFile);
             fileName = fi.Name;
@@ -134,13 +134,13 @@ namespace SolneNo.Update.UpdateControl.Core
 
             if (BeginPatchFile != null)
             {
-                skip = false;
-                bool cancel = BeginPatchFile(this, fileName, directoryFullPath, ref skip);
-                if (skip)
+                abort = false;
+                bool proceed = BeginPatchFile(this, fileName, directoryFullPath, ref abort);
+                if (abort)
                 {
                     return UpdateServerResult.Error_UserAbort;
                 }
-                if (!cancel)
+                if (!proceed)
                 {
                     return UpdateServerResult.TRUE;
                 }
@@ -225,7 +225,7 @@ namespace SolneNo.Update.UpdateControl.Core
                     RegistryKey rk = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"Software\Talretec\Shared\TalretecUpdate");
                     if (rk != null)
                     {
-                        Microsoft.Win32.Registry.SetValue(@rk.ToString(), "ErrCode", "Error_Cannot_Apply_Delta_After_Delete", Microsoft.Win32.RegistryValueKind.String);
+                        Microsoft.Win32.Registry.SetValue(rk.ToString(), "ErrCode", "Error_Cannot_Apply_Delta_After_Delete", Microsoft.Win32.RegistryValueKind.String);
                         rk.Close();
                     }
                     fileInfo.Attributes = fileAttribute;
@@ -246,9 +246,9 @@ namespace SolneNo.Update.UpdateControl.Core
         }
 
 
-        private UpdateServerResult LoopPatchNew(string fromFile, string deltaFile)
+        private UpdateServerResult LoopPatchNew(string destFile, string deltaFile)
         {
-            FileInfo fileInfo = new FileInfo(fromFile);
+            FileInfo fileInfo = new FileInfo(destFile);
             if (fileInfo.Exists)
             {
                 fileInfo.Attributes = FileAttributes.Normal;
@@ -258,27 +258,27 @@ namespace SolneNo.Update.UpdateControl.Core
                 }
                 catch
                 {
-                    UpdateLog.WriteLog("Delta Patch", string.Format("Fail Delta mode. Old File Delete Error  {0}", fromFile));
+                    UpdateLog.WriteLog("Delta Patch", string.Format("Fail Delta mode. Old File Delete Error  {0}", destFile));
                     return UpdateServerResult.Error_Cannot_Apply_Copy;
                 }
             }
 
             try
             {
-                File.Move(deltaFile, fromFile);
+                File.Move(deltaFile, destFile);
             }
             catch
             {
-                UpdateLog.WriteLog("Delta Patch", string.Format("Fail Delta mode. New File Move Error  {0}", fromFile));
+                UpdateLog.WriteLog("Delta Patch", string.Format("Fail Delta mode. New File Move Error  {0}", destFile));
                 return UpdateServerResult.Error_Cannot_Apply_Copy;
             }
             return UpdateServerResult.TRUE;
         }
 
 
-        private void LoopPatchEmpty(string fromFile)
+        private void LoopPatchEmpty(string destFile)
         {
-            FileInfo fileInfo = new FileInfo(fromFile);
+            FileInfo fileInfo = new FileInfo(destFile);
             FileAttributes fileAttribute = FileAttributes.Normal;
             if (fileInfo.Exists)
             {
@@ -286,9 +286,9 @@ namespace SolneNo.Update.UpdateControl.Core
                 fileInfo.Attributes = FileAttributes.Normal;
                 fileInfo.Delete();
             }
-            FileStream fs = File.Create(fromFile);
+            FileStream fs = File.Create(destFile);
             fs.Close();
-            fileInfo = new FileInfo(fromFile);
+            fileInfo = new FileInfo(destFile);
             fileInfo.Attributes = fileAttribute;
         }
 
