@@ -44,9 +44,9 @@ namespace SolneNo.Update.UpdateControl.Core
 			m_installed = GetInstalledInfo();
 
 			UpdateServerResult ret;
-			int newestPatchSize = 0;
+			int delayTime = 0;
 			bool noUpdate = false;
-			ret = IsLatestAll(protocol, m_installed, ref newestPatchSize, ref noUpdate);
+			ret = IsLatestAll(protocol, m_installed, ref delayTime, ref noUpdate);
 
 			switch (ret)
 			{
@@ -203,12 +203,12 @@ namespace SolneNo.Update.UpdateControl.Core
 			string updateHtmlUrl = "";
 			string selectHtmlUrl = "";
 			string endHtmlUrl = "";
-			string addPath = "";
-			int port = 0;
+			string encKey = "";
+			int delayTime = 0;
 
-			m_protocol.GetCDN("FrontNotice", ref updateHtmlUrl, ref addPath, ref port);
-			m_protocol.GetCDN("SelectNotice", ref selectHtmlUrl, ref addPath, ref port);
-			m_protocol.GetCDN("EndNotice", ref endHtmlUrl, ref addPath, ref port);
+			m_protocol.GetCDN("FrontNotice", ref updateHtmlUrl, ref encKey, ref delayTime);
+			m_protocol.GetCDN("SelectNotice", ref selectHtmlUrl, ref encKey, ref delayTime);
+			m_protocol.GetCDN("EndNotice", ref endHtmlUrl, ref encKey, ref delayTime);
 
 			info.SetFrontNotice(frontNotice);
 			info.SetFrontNoticeUrl(updateHtmlUrl);
