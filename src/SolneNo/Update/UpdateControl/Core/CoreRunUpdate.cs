@@ -117,7 +117,7 @@ namespace SolneNo.Update.UpdateControl.Core
                 {
                     return UpdateServerResult.Error_UserAbort;
                 }
-                result = _RunUpdateDownload(item);
+                result = RunUpdateDownload(item);
                 if (result != UpdateServerResult.OK)
                 {
                     protocol.ReportDownloadStatus(uniqueID + ";" + ip + ";" + objectValue.ToString(), item.GetInstallVersion(), item.GetUpdateVersion(), false, 10);   
@@ -285,7 +285,7 @@ namespace SolneNo.Update.UpdateControl.Core
                         {
                             if (item.GetFilter() == null)
                             {
-                                break;  // _RunUpdateDownload 가 Error_Cannot_Create_Update_Engnie 를 돌려준다
+                                break;  // RunUpdateDownload 가 Error_Cannot_Create_Update_Engnie 를 돌려준다
                             }
                             ProductListBase productList = item.GetFilter().GetProductList();
 
@@ -327,7 +327,7 @@ namespace SolneNo.Update.UpdateControl.Core
         }
 
 
-        private UpdateServerResult _RunUpdateDownload(UpdateItem item)
+        private UpdateServerResult RunUpdateDownload(UpdateItem item)
         {
             m_protocol.SetCDN(item.GetCDN());
             m_protocol.SetKey(item.GetKey());
@@ -678,7 +678,7 @@ namespace SolneNo.Update.UpdateControl.Core
                                     if (root.IsIncludedPath(outItem))
                                     {
                                         UpdateLog.WriteLog(false, string.Format("No exit {0}, " + outItem, root), UpdateServerResult.Not_Set);
-                                        return false; ;
+                                        return false;
                                     }
                                 }
                             }
@@ -706,9 +706,7 @@ namespace SolneNo.Update.UpdateControl.Core
                             {
                                 if (item["ExecutablePath"] != null)
                                 {
-                                    object objectProcessID = item["ExecutablePath"];
-                                    string id = objectProcessID.ToString();
-                                    return id;
+                                    return item["ExecutablePath"].ToString();
                                 }
                             }
                         }
