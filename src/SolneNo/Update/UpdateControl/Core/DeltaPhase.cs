@@ -112,9 +112,9 @@ namespace SolneNo.Update.UpdateControl.Core
                 return DeltaPhase.Mode.Cabinet;
             }
 
-            private bool IsExtract(string mode)
+            private bool IsExtract(string extract)
             {
-                if (mode != "True")
+                if (extract != "True")
                 {
                     return false;
                 }
@@ -1294,9 +1294,9 @@ namespace SolneNo.Update.UpdateControl.Core
             XmlNodeList list = XmlManager.getNodes("Main/Execute", productInfo.Path);
             foreach (XmlNode node in list)
             {
-                string path2 = XmlManager.getAttribute(node, "Path");
+                string xml_path = XmlManager.getAttribute(node, "Path");
 
-                string path3 = Path.AddBackslash(m_installTempDirectory) + productInfo.ProductName + "\\" + path2;
+                string path = Path.AddBackslash(m_installTempDirectory) + productInfo.ProductName + "\\" + xml_path;
 
                 string para = XmlManager.getAttribute(node, "Para");
 
@@ -1310,15 +1310,15 @@ namespace SolneNo.Update.UpdateControl.Core
                     }
 
                     string arguments = string.Format(" \"{0}\" \"{1}\" \"{2}\" \"{3}\" ", Path.AddBackslash(m_installTempDirectory) + productInfo.ProductName + "\\update", m_installedDirectory, productInfo.ReleaseProejct, productInfo.RleaseDelta);                                        
-                    Process.Start(path3, arguments);
+                    Process.Start(path, arguments);
 
                 }
                 else
                 {
-                    path3 = Path.AddBackslash(m_installTempDirectory) + path2;
-                    if (File.Exists(path3))
+                    path = Path.AddBackslash(m_installTempDirectory) + xml_path;
+                    if (File.Exists(path))
                     {
-                        Process.Start(path3);
+                        Process.Start(path);
                     }
                 }
             }
