@@ -181,7 +181,6 @@ namespace SolneNo.Update.UpdateControl.Core
             UpdateLog.WriteLog(true, "DEBUG: Entering CoreCommon.IsLatestAll()", UpdateServerResult.OK);
             #endregion
 
-            ArrayList latestComponents = new ArrayList();
             UpdateServerResult result = UpdateServerResult.Not_Set;
             isLatestAll = true;
             bool latest = true;
@@ -222,7 +221,6 @@ namespace SolneNo.Update.UpdateControl.Core
 
         public UpdateServerResult IsLatestAll(ProtocolBase protocol, ArrayList installed, ref int delayTime, ref bool isLatestAll, ref ArrayList OldProductList)
         {
-            ArrayList latestComponents = new ArrayList();
             UpdateServerResult result = UpdateServerResult.Not_Set;
             isLatestAll = true;
             bool latest = true;

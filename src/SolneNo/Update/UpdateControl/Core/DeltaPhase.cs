@@ -337,8 +337,7 @@ namespace SolneNo.Update.UpdateControl.Core
 
                     exe.IsFileCabinet(each.DownloadPath, out hdr);
 
-                    int nCount = hdr.u16_Files - 1;
-                    count += nCount;
+                    count += hdr.u16_Files - 1;
                 }
 
                 count += 2;
